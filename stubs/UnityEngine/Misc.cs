@@ -1,0 +1,71 @@
+// Stand-in for the rest of the Unity engine that the mod calls (host stand-in, not the engine):
+// physics bodies keep their velocity, raycasts find nothing, and assets are looked up among the
+// live objects.
+using System.Linq;
+
+namespace UnityEngine
+{
+    public enum KeyCode { None = 0, Backspace = 8, Tab = 9, Return = 13, Escape = 27, Space = 32, A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z, F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12, LeftShift = 304, LeftControl = 306, LeftAlt = 308, Mouse0 = 323, Mouse1, Mouse2 }
+    public enum ForceMode { Force, Acceleration, Impulse, VelocityChange }
+    public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
+
+    public class Rigidbody : Component
+    {
+        public Vector3 velocity { get; set; }
+        public Vector3 linearVelocity { get => velocity; set => velocity = value; }
+        public Vector3 angularVelocity { get; set; }
+        public float mass { get; set; } = 1f;
+        public bool isKinematic { get; set; }
+        public bool useGravity { get; set; } = true;
+        public Vector3 position { get => transform.position; set => transform.position = value; }
+        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
+        public RigidbodyInterpolation interpolation { get; set; }
+        public void AddForce(Vector3 f, ForceMode mode = ForceMode.Force)
+        {
+            if (mode == ForceMode.VelocityChange) velocity += f;
+            else if (mode == ForceMode.Impulse) velocity += f / mass;
+            else if (mode == ForceMode.Acceleration) velocity += f * Time.fixedDeltaTime;
+            else velocity += f / mass * Time.fixedDeltaTime;
+        }
+        public Vector3 GetPointVelocity(Vector3 p) => velocity + Vector3.Cross(angularVelocity, p - position);
+        public void MovePosition(Vector3 p) => position = p;
+        public void MoveRotation(Quaternion r) => rotation = r;
+    }
+
+    public class Collider : Component { public bool enabled { get; set; } = true; }
+
+    public struct RaycastHit
+    {
+        public Vector3 point { get; set; }
+        public Vector3 normal { get; set; }
+        public float distance { get; set; }
+        public Collider collider { get; set; }
+    }
+
+    public static class Physics
+    {
+        /// <summary>The stand-in has no colliders to hit: every cast finds nothing.</summary>
+        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance, int layerMask) => 0;
+        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask) => 0;
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance, int layerMask) { hit = default; return false; }
+    }
+
+    public struct Ray
+    {
+        public Vector3 origin, direction;
+        public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; this.direction = direction.normalized; }
+    }
+
+    public static class LayerMask
+    {
+        public static int NameToLayer(string name) => name == "Default" ? 0 : 8 + (System.Math.Abs(name.GetHashCode()) % 20);
+        public static int GetMask(params string[] names) => names.Aggregate(0, (m, n) => m | (1 << NameToLayer(n)));
+    }
+
+    public static class Resources
+    {
+        public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.FindObjectsOfType<T>();
+        public static AsyncOperation UnloadUnusedAssets() => new AsyncOperation();
+    }
+    public class AsyncOperation : YieldInstruction { public bool isDone => true; }
+}
