@@ -64,7 +64,7 @@ public class Character : MonoBehaviour
     public bool InDodge() => false;
     public bool InCutscene() => false;
     public Vector3 GetLookDir() => m_eye.forward;
-    public void SetLookDir(Vector3 dir) => m_eye.rotation = Quaternion.LookRotation(dir);
+    public void SetLookDir(Vector3 dir, float transitionTime = 0f) => m_eye.rotation = Quaternion.LookRotation(dir);
 
     /// <summary>The character turns toward its move direction; the mod's patch turns it after this.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -225,4 +225,14 @@ public class Inventory
         return AddItem(item) ? item : null;
     }
     public bool RemoveItem(ItemDrop.ItemData item) => _items.Remove(item);
+    public bool ContainsItem(ItemDrop.ItemData item) => _items.Contains(item);
+    public ItemDrop.ItemData AddItem(string name, int stack, int quality, int variant, long crafterID, string crafterName, bool pickedUp, bool isDropped) =>
+        AddItem(name, stack, quality, variant, crafterID, crafterName);
+    /// <summary>Adds one of the named item prefab at the grid position, or anywhere when it is taken.</summary>
+    public ItemDrop.ItemData AddItem(string name, int stack, int quality, int variant, long crafterID, string crafterName, Vector2i position, bool pickedUp, bool isDropped, bool forceAdd)
+    {
+        ItemDrop.ItemData item = AddItem(name, stack, quality, variant, crafterID, crafterName);
+        if (item != null && GetAllItems().Count(i => i.m_gridPos.x == position.x && i.m_gridPos.y == position.y) == 0) item.m_gridPos = position;
+        return item;
+    }
 }

@@ -122,10 +122,6 @@ public class EnvMan : MonoBehaviour
     public float RescaleDayFraction(float fraction) => fraction;
 }
 
-public class AudioMixer : UnityEngine.Object
-{
-    public AudioMixerGroup[] FindMatchingGroups(string path) => new[] { new AudioMixerGroup { name = path } };
-}
 
 public class AudioMan : MonoBehaviour
 {

@@ -4,7 +4,11 @@ using System;
 
 namespace UnityEngine.Audio
 {
-    public class AudioMixerGroup : Object { }
+    public class AudioMixer : Object
+    {
+        public AudioMixerGroup[] FindMatchingGroups(string path) => new[] { new AudioMixerGroup { name = path, audioMixer = this } };
+    }
+    public class AudioMixerGroup : Object { public AudioMixer audioMixer { get; set; } }
 }
 
 namespace UnityEngine

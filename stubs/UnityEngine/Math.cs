@@ -331,6 +331,36 @@ namespace UnityEngine
             this[0, 0] * p.x + this[0, 1] * p.y + this[0, 2] * p.z + this[0, 3],
             this[1, 0] * p.x + this[1, 1] * p.y + this[1, 2] * p.z + this[1, 3],
             this[2, 0] * p.x + this[2, 1] * p.y + this[2, 2] * p.z + this[2, 3]);
+        public static bool operator ==(Matrix4x4 a, Matrix4x4 b) { for (int i = 0; i < 16; i++) if (a[i / 4, i % 4] != b[i / 4, i % 4]) return false; return true; }
+        public static bool operator !=(Matrix4x4 a, Matrix4x4 b) => !(a == b);
+        public override bool Equals(object o) => o is Matrix4x4 m && this == m;
+        public override int GetHashCode() => 0;
+        public float determinant
+        {
+            get
+            {
+                float d = 0f;
+                for (int c = 0; c < 4; c++) d += (c % 2 == 0 ? 1 : -1) * this[0, c] * Minor(0, c);
+                return d;
+            }
+        }
+        private float Minor(int row, int col)
+        {
+            var m = new float[3, 3];
+            for (int r = 0, i = 0; r < 4; r++) { if (r == row) continue; for (int c = 0, j = 0; c < 4; c++) { if (c == col) continue; m[i, j++] = this[r, c]; } i++; }
+            return m[0, 0] * (m[1, 1] * m[2, 2] - m[1, 2] * m[2, 1]) - m[0, 1] * (m[1, 0] * m[2, 2] - m[1, 2] * m[2, 0]) + m[0, 2] * (m[1, 0] * m[2, 1] - m[1, 1] * m[2, 0]);
+        }
+        public Matrix4x4 transpose { get { Matrix4x4 t = identity; for (int r = 0; r < 4; r++) for (int c = 0; c < 4; c++) t[c, r] = this[r, c]; return t; } }
+        public Matrix4x4 inverse
+        {
+            get
+            {
+                float det = determinant;
+                Matrix4x4 inv = identity;
+                for (int r = 0; r < 4; r++) for (int c = 0; c < 4; c++) inv[c, r] = ((r + c) % 2 == 0 ? 1 : -1) * Minor(r, c) / det;
+                return inv;
+            }
+        }
         public Vector3 MultiplyPoint(Vector3 p) => MultiplyPoint3x4(p);
         public Vector3 MultiplyVector(Vector3 v) => new Vector3(
             this[0, 0] * v.x + this[0, 1] * v.y + this[0, 2] * v.z,
@@ -382,6 +412,7 @@ namespace UnityEngine
     public struct Rect
     {
         public float x, y, width, height;
+        public float xMin => x; public float yMin => y; public float xMax => x + width; public float yMax => y + height;
         public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
         public Vector2 size => new Vector2(width, height);
         public Vector2 center => new Vector2(x + width / 2f, y + height / 2f);

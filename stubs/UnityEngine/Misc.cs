@@ -42,8 +42,10 @@ namespace UnityEngine
         public Collider collider { get; set; }
     }
 
+    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
     public static class Physics
     {
+        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction q) => 0;
         /// <summary>The stand-in has no colliders to hit: every cast finds nothing.</summary>
         public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance, int layerMask) => 0;
         public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask) => 0;

@@ -72,6 +72,9 @@ namespace UnityEngine
         public void SetTexture(int id, Texture t) => _props["#" + id] = t;
         public Texture GetTexture(string n) => _props.TryGetValue(n, out object v) ? v as Texture : null;
         public void SetVector(string n, Vector4 v) => _props[n] = v;
+        public Vector2 GetTextureScale(int id) => GetTextureScale("#" + id);
+        public Vector2 GetTextureOffset(int id) => GetTextureOffset("#" + id);
+        public void CopyPropertiesFromMaterial(Material m) { foreach (var p in m._props) _props[p.Key] = p.Value; _keywords.UnionWith(m._keywords); }
         public Vector2 GetTextureScale(string n) => _props.TryGetValue(n + "_ST_S", out object v) && v is Vector2 s ? s : Vector2.one;
         public Vector2 GetTextureOffset(string n) => _props.TryGetValue(n + "_ST_O", out object v) && v is Vector2 o ? o : Vector2.zero;
         public void SetTextureScale(string n, Vector2 s) => _props[n + "_ST_S"] = s;
@@ -116,6 +119,7 @@ namespace UnityEngine
         public void SetUVs(int channel, List<Vector2> uvs) { if (channel == 0) uv = uvs.ToArray(); }
         public void SetColors(List<Color> c) => colors = c.ToArray();
         public void SetTriangles(List<int> t, int sub) => SetTriangles(t.ToArray(), sub);
+        public void SetTriangles(List<int> t, int sub, bool calculateBounds) { SetTriangles(t.ToArray(), sub); if (calculateBounds) RecalculateBounds(); }
         public void SetTriangles(int[] t, int sub)
         {
             subMeshCount = sub + 1;
@@ -191,6 +195,7 @@ namespace UnityEngine
     {
         public Keyframe[] keys { get; set; }
         public AnimationCurve(params Keyframe[] keys) { this.keys = keys; }
+        public static AnimationCurve Constant(float timeStart, float timeEnd, float value) => new AnimationCurve(new Keyframe(timeStart, value), new Keyframe(timeEnd, value));
         public float Evaluate(float t)
         {
             if (keys == null || keys.Length == 0) return 0f;
@@ -297,6 +302,13 @@ namespace UnityEngine
         public void Release() { }
     }
 
+    /// <summary>No renderer here: a screenshot is a blank image of the screen's size.</summary>
+    public static class ScreenCapture
+    {
+        public static void CaptureScreenshot(string path) =>
+            System.IO.File.WriteAllBytes(path, ImageConversion.EncodeToPNG(new Texture2D(Screen.width / 4, Screen.height / 4, TextureFormat.RGB24, false)));
+    }
+
     public static class Graphics
     {
         public static void Blit(Texture source, RenderTexture dest)
@@ -365,8 +377,12 @@ namespace UnityEngine
         public float intensity { get; set; } = 1f;
     }
 
+    public enum AnimatorUpdateMode { Normal, AnimatePhysics, UnscaledTime }
+    public class Avatar : Object { }
     public class Animator : Behaviour
     {
+        public AnimatorUpdateMode updateMode { get; set; }
+        public Avatar avatar { get; set; }
         public Transform GetBoneTransform(HumanBodyBones bone) => null;
         public bool isHuman => false;
     }

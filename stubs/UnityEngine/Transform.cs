@@ -89,6 +89,7 @@ namespace UnityEngine
             Vector3 l = Quaternion.Inverse(rotation) * v, s = lossyScale;
             return new Vector3(Div(l.x, s.x), Div(l.y, s.y), Div(l.z, s.z));
         }
+        public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
         public Matrix4x4 localToWorldMatrix => Matrix4x4.TRS(position, rotation, lossyScale);
         public void LookAt(Vector3 target) => LookAt(target, Vector3.up);
         public void LookAt(Vector3 target, Vector3 up) { if ((target - position).sqrMagnitude > 1e-12f) rotation = Quaternion.LookRotation(target - position, up); }

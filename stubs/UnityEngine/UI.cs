@@ -60,6 +60,7 @@ namespace UnityEngine.UI
         public float matchWidthOrHeight { get; set; }
     }
 
+    public class RectMask2D : Behaviour { }
     public class GraphicRaycaster : Behaviour { }
 }
 
