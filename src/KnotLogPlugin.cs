@@ -297,7 +297,7 @@ namespace KnotLog
         private void OnDestroy()
         {
             // Null when Awake failed before creating Harmony.
-            _harmony?.UnpatchSelf();
+            _harmony?.UnpatchAll(PluginGuid);
         }
     }
 }

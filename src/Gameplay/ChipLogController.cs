@@ -437,7 +437,7 @@ namespace KnotLog.Gameplay
             // The chip starts pinned. OnHaulStarted unpins it.
             if (_chip != null) _chip.SetPinned(true);
 
-            _line = LogLine.Create("KnotLog_LogLine");
+            _line = LogLine.Create("KnotLog_LogLine", true);
             _line.SetVisible(true);
 
             SpawnSandglass();
@@ -530,14 +530,14 @@ namespace KnotLog.Gameplay
         {
             Sfx.Play(SfxId.KnotTick, HandPoint(), 1f, UnityEngine.Random.Range(0.94f, 1.06f));
             if (_arms != null) _arms.Twitch();
-            if (_session.Settings.Mode == CountingMode.Auto) LogHud.PulseKnot(n, false);
+            if (_session.Settings.Mode == CountingMode.Automatic) LogHud.PulseKnot(n, false);
         }
 
         private void OnHalfMarkPassed()
         {
             Sfx.Play(SfxId.HalfMarkTick, HandPoint(), 0.7f, UnityEngine.Random.Range(0.95f, 1.05f));
             // A half mark pulses the current whole-knot count, flagged as a half.
-            if (_session.Settings.Mode == CountingMode.Auto) LogHud.PulseKnot(_session.KnotsPassed, true);
+            if (_session.Settings.Mode == CountingMode.Automatic) LogHud.PulseKnot(_session.KnotsPassed, true);
         }
 
         private void OnStopped(LogResult result)

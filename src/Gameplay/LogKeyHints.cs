@@ -126,7 +126,7 @@ namespace KnotLog.Gameplay
                 switch (chip.Phase)
                 {
                     case LogPhase.Timing:
-                    case LogPhase.Deploying:
+                    case LogPhase.Stray:
                         _sticky = true;
                         Line(ref lines, Key(Cfg.LogKey), Lang.T("knotlog_hint_cancel"));
                         // In manual counting mode the count key is offered while timing.

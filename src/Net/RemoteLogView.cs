@@ -605,7 +605,7 @@ namespace KnotLog.Net
                 }
                 if (_arms != null)
                 {
-                    _arms.SetPose(_p.State == (int)PatentState.Streaming ? ArmPose.PayOut
+                    _arms.SetPose(_p.State == (int)PatentState.Streaming ? ArmPose.Stream
                         : _p.State == (int)PatentState.Recovering ? ArmPose.Haul
                         : ArmPose.None, 0.3f);
                 }

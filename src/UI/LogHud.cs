@@ -239,7 +239,7 @@ public static class LogHud
             _result = result;
             // Without the setting the card stays 15 s.
             float seconds = Cfg.ResultSeconds != null ? Cfg.ResultSeconds.Value : 15f;
-            _card.Present(result, seconds, reorder: true);
+            _card.Present(result, seconds, punch: true);
             _resultRemaining = _card.Remaining;
             // Uses unscaled time, so a paused or slowed game does not skew the stamp.
             ResultShownAt = Time.unscaledTime;
@@ -273,7 +273,7 @@ public static class LogHud
             // A card that is shown, or whose V is above 0, is extended with Recall. Otherwise the
             // kept result is presented anew without reorder.
             if (_card.Show || _card.V > 0f) _card.Recall(seconds);
-            else _card.Present(_result, seconds, reorder: false);
+            else _card.Present(_result, seconds, punch: false);
             _resultRemaining = _card.Remaining;
             _toast.Hide();
             return true;
@@ -478,7 +478,7 @@ public static class LogHud
         // A card with 12 s left comes back for 12 s. With half a second or less left, it is
         // dropped.
         if (_result != null && _resultRemaining > 0.5f)
-            _card.Present(_result, _resultRemaining, reorder: false);
+            _card.Present(_result, _resultRemaining, punch: false);
     }
 
     /// <summary>Destroys the root (its children go with it) and drops every state reference to it.</summary>

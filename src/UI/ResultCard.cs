@@ -156,7 +156,7 @@ namespace KnotLog.UI
             int n = 0;
             // Only a measured reading or a run-out line gets a number; NoWay gets its own title
             // and every other kind is shown as aborted.
-            bool number = r.Kind == LogResultKind.MeasuredReading || r.Kind == LogResultKind.LineRanOut;
+            bool number = r.Kind == LogResultKind.Normal || r.Kind == LogResultKind.LineRanOut;
             SetBigVisible(number);
             if (number)
             {
