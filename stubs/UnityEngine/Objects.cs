@@ -67,7 +67,7 @@ namespace UnityEngine
     {
         internal readonly List<Component> components = new List<Component>();
         private bool _activeSelf = true;
-        public Transform transform { get; }
+        public Transform transform { get; private set; }
         public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
@@ -167,7 +167,7 @@ namespace UnityEngine
             {
                 go.components.Remove(go.transform);
                 var nrt = new RectTransform();
-                typeof(GameObject).GetField("<transform>k__BackingField", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(go, nrt);
+                go.transform = nrt;
                 nrt.gameObject = go;
                 go.components.Insert(0, nrt);
                 nrt.anchorMin = rt.anchorMin; nrt.anchorMax = rt.anchorMax; nrt.pivot = rt.pivot;
