@@ -94,44 +94,67 @@ namespace KnotLog.Visual
     /// <summary>Sandglass: sand runs from the top bulb to the pile; PlayFlip turns the glass over.</summary>
     public class SandglassVisual : MonoBehaviour
     {
-        private Transform _flip, _top, _topLower, _pile, _stream;
-        private float _flipT = 1f, _flipDuration;
+        private const int ProfilePoints = 20;
+        private Transform _flip, _stream;
+        private MeshFilter _top, _topLower, _pile;
+        private float _flipT = 1f, _flipDuration, _shown = -1f;
         public bool IsFlipping => _flipT < 1f;
 
-        public void Setup(Transform flip, Transform top, Transform topLower, Transform pile, Transform stream)
+        /// <summary>
+        /// top: the sand turning over with the frame during a flip; topLower: the sand resting in
+        /// the upper bulb against the waist; pile: the sand run down into the lower bulb.
+        /// </summary>
+        public void Setup(Transform flip, MeshFilter top, MeshFilter topLower, MeshFilter pile, Transform stream)
         {
             _flip = flip; _top = top; _topLower = topLower; _pile = pile; _stream = stream;
             SetProgress(0f, false);
         }
 
+        /// <summary>Turns the glass over; the sand that lay in the pile turns with it and is on top at the end.</summary>
         public void PlayFlip(float duration)
         {
             _flipDuration = Mathf.Max(0.01f, duration);
             _flipT = 0f;
+            Fill(_top, Mathf.Max(0f, _shown), 0f);
+            Fill(_pile, 0f, 0f);
+            Fill(_topLower, 0f, 0f);
+            if (_stream != null) _stream.gameObject.SetActive(false);
         }
 
         /// <summary>t: 0 all sand on top, 1 all run down; the stream shows while running.</summary>
         public void SetProgress(float t, bool running)
         {
             t = Mathf.Clamp01(t);
-            Fill(_top, 1f - t);
-            Fill(_topLower, 1f - t);
-            Fill(_pile, t);
+            _shown = t;
+            Fill(_top, 0f, 0f);
+            Fill(_topLower, 1f, t);
+            Fill(_pile, t, 0f);
             if (_stream != null) _stream.gameObject.SetActive(running && t < 1f);
         }
 
-        private static void Fill(Transform part, float amount)
+        private static void Fill(MeshFilter part, float top, float bottom)
         {
             if (part == null) return;
-            part.localScale = new Vector3(Mathf.Sqrt(amount), amount, Mathf.Sqrt(amount));
-            part.gameObject.SetActive(amount > 0.001f);
+            var profile = new Vector2[ProfilePoints];
+            var r = part.GetComponent<MeshRenderer>();
+            bool any = SandShape.FillProfile(profile, top, bottom);
+            if (any)
+            {
+                var mb = new MeshBuilder();
+                MeshKit.Lathe(mb, profile, 20, 3f, 30f);
+                part.sharedMesh = mb.ToMesh("KnotLog_Sand");
+            }
+            if (r != null) r.enabled = any;
         }
 
         private void Update()
         {
             if (_flip == null || !IsFlipping) return;
             _flipT = Mathf.Min(1f, _flipT + Time.deltaTime / _flipDuration);
-            _flip.localRotation = Quaternion.AngleAxis(Mathf.SmoothStep(0f, 180f, _flipT) + (_flipT >= 1f ? 180f : 0f), Vector3.right);
+            // The glass is the same both ways up, so a finished turn sets the frame back to rest
+            // and the turned sand becomes the top sand.
+            _flip.localRotation = Quaternion.AngleAxis(_flipT >= 1f ? 0f : Mathf.SmoothStep(0f, 180f, _flipT), Vector3.right);
+            if (_flipT >= 1f) SetProgress(1f - Mathf.Max(0f, _shown), false);
         }
     }
 

@@ -274,6 +274,21 @@ namespace UnityEngine
                     if (sx < src.width && sy < src.height) SetPixel(destX + x, destY + y, src.pixels[sy * src.width + sx]);
                 }
         }
+        /// <summary>PNG of the texture's pixels, top row first as PNG wants; the engine's ImageConversion module hands on to this.</summary>
+        internal byte[] EncodePng()
+        {
+            var data = new byte[width * height * 4];
+            for (int y = 0; y < height; y++)
+                for (int x = 0; x < width; x++)
+                {
+                    Color32 c = pixels[(height - 1 - y) * width + x];
+                    int d = (y * width + x) * 4;
+                    data[d] = c.r; data[d + 1] = c.g; data[d + 2] = c.b; data[d + 3] = format == TextureFormat.RGB24 ? (byte)255 : c.a;
+                }
+            using var ms = new System.IO.MemoryStream();
+            new StbImageWriteSharp.ImageWriter().WritePng(data, width, height, StbImageWriteSharp.ColorComponents.RedGreenBlueAlpha, ms);
+            return ms.ToArray();
+        }
         internal bool LoadPng(byte[] data)
         {
             try
@@ -306,7 +321,7 @@ namespace UnityEngine
     public static class ScreenCapture
     {
         public static void CaptureScreenshot(string path) =>
-            System.IO.File.WriteAllBytes(path, ImageConversion.EncodeToPNG(new Texture2D(Screen.width / 4, Screen.height / 4, TextureFormat.RGB24, false)));
+            System.IO.File.WriteAllBytes(path, new Texture2D(Screen.width / 4, Screen.height / 4, TextureFormat.RGB24, false).EncodePng());
     }
 
     public static class Graphics
@@ -318,26 +333,6 @@ namespace UnityEngine
                     dest.pixels[y * dest.width + x] = source.pixels.Length == 0 ? new Color32() :
                         source.pixels[(y * source.height / dest.height) * source.width + x * source.width / dest.width];
         }
-    }
-
-    public static class ImageConversion
-    {
-        /// <summary>PNG of the texture's pixels, top row first as PNG wants.</summary>
-        public static byte[] EncodeToPNG(this Texture2D tex)
-        {
-            var data = new byte[tex.width * tex.height * 4];
-            for (int y = 0; y < tex.height; y++)
-                for (int x = 0; x < tex.width; x++)
-                {
-                    Color32 c = tex.pixels[(tex.height - 1 - y) * tex.width + x];
-                    int d = (y * tex.width + x) * 4;
-                    data[d] = c.r; data[d + 1] = c.g; data[d + 2] = c.b; data[d + 3] = tex.format == TextureFormat.RGB24 ? (byte)255 : c.a;
-                }
-            using var ms = new System.IO.MemoryStream();
-            new StbImageWriteSharp.ImageWriter().WritePng(data, tex.width, tex.height, StbImageWriteSharp.ColorComponents.RedGreenBlueAlpha, ms);
-            return ms.ToArray();
-        }
-        public static bool LoadImage(this Texture2D tex, byte[] data) => tex.LoadPng(data);
     }
 
     public class Sprite : Object
