@@ -18,6 +18,8 @@ internal static class Program
 
         new GameObject("ObjectDB").AddComponent<ObjectDB>();
         var host = new GameObject("BepInEx_Manager");
+        // The loader announces each plug-in by its BepInPlugin attribute before creating it.
+        Console.WriteLine("Loading [" + KnotLog.KnotLogPlugin.PluginName + " " + KnotLog.KnotLogPlugin.PluginVersion + "]");
         host.AddComponent<KnotLog.KnotLogPlugin>();
         for (int i = 0; i < 10; i++) EngineLoop.Step(1f / 30f);
         return 0;
