@@ -304,11 +304,11 @@ namespace KnotLog.Visual
             for (int s = 1; s <= segs; s++)
             {
                 Vector3[] cur = Corners(s);
+                Vector3 centre = (prev[0] + prev[1] + prev[2] + prev[3] + cur[0] + cur[1] + cur[2] + cur[3]) * 0.125f;
                 for (int e = 0; e < 4; e++)
                 {
                     int f = (e + 1) % 4;
                     Vector3 mid = (prev[e] + prev[f] + cur[e] + cur[f]) * 0.25f;
-                    Vector3 centre = (prev[0] + prev[1] + prev[2] + prev[3] + cur[0] + cur[1] + cur[2] + cur[3]) * 0.125f;
                     FlatQuad(mb, prev[e], prev[f], cur[f], cur[e], mid - centre, uvScale);
                 }
                 prev = cur;

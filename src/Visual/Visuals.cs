@@ -97,7 +97,7 @@ namespace KnotLog.Visual
         private const int ProfilePoints = 20;
         private Transform _flip, _stream;
         private MeshFilter _top, _topLower, _pile;
-        private float _flipT = 1f, _flipDuration, _shown = -1f;
+        private float _flipT = 1f, _flipDuration, _shown = -1f, _built = -1f;
         public bool IsFlipping => _flipT < 1f;
 
         /// <summary>
@@ -116,6 +116,7 @@ namespace KnotLog.Visual
             _flipDuration = Mathf.Max(0.01f, duration);
             _flipT = 0f;
             Fill(_top, Mathf.Max(0f, _shown), 0f);
+            _built = -1f;
             Fill(_pile, 0f, 0f);
             Fill(_topLower, 0f, 0f);
             if (_stream != null) _stream.gameObject.SetActive(false);
@@ -126,10 +127,15 @@ namespace KnotLog.Visual
         {
             t = Mathf.Clamp01(t);
             _shown = t;
-            Fill(_top, 0f, 0f);
-            Fill(_topLower, 1f, t);
-            Fill(_pile, t, 0f);
             if (_stream != null) _stream.gameObject.SetActive(running && t < 1f);
+            // Callers push progress every frame; the sand meshes are rebuilt only when the level
+            // moves by a visible step.
+            float level = Mathf.Round(t * 200f) / 200f;
+            if (level == _built) return;
+            _built = level;
+            Fill(_top, 0f, 0f);
+            Fill(_topLower, 1f, level);
+            Fill(_pile, level, 0f);
         }
 
         private static void Fill(MeshFilter part, float top, float bottom)
