@@ -271,7 +271,7 @@ public static class LogHud
             if (_result == null || !Ensure()) return false;
             float seconds = Cfg.ResultRecallSeconds != null ? Cfg.ResultRecallSeconds.Value : 5f;
             // A card that is shown, or whose V is above 0, is extended with Recall. Otherwise the
-            // kept result is presented anew without reorder.
+            // kept result is presented anew without punch.
             if (_card.Show || _card.V > 0f) _card.Recall(seconds);
             else _card.Present(_result, seconds, punch: false);
             _resultRemaining = _card.Remaining;
