@@ -1,5 +1,5 @@
 // Stand-in for the rest of the Unity engine that the mod calls (host stand-in, not the engine):
-// physics bodies keep their velocity, raycasts find nothing, and assets are looked up among the
+// physics bodies keep their velocity, raycasts hit box colliders, and assets are looked up among the
 // live objects.
 using System.Linq;
 
@@ -45,11 +45,50 @@ namespace UnityEngine
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
     public static class Physics
     {
-        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction q) => 0;
-        /// <summary>The stand-in has no colliders to hit: every cast finds nothing.</summary>
-        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance, int layerMask) => 0;
-        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask) => 0;
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance, int layerMask) { hit = default; return false; }
+        /// <summary>Casts the ray against every enabled box collider; hits come in no set order.</summary>
+        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction q)
+        {
+            int n = 0;
+            foreach (BoxCollider box in Object.FindObjectsOfType<BoxCollider>())
+                if (n < results.Length && box.enabled && CastBox(box, origin, direction.normalized, maxDistance, out results[n])) n++;
+            return n;
+        }
+        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance, int layerMask) =>
+            RaycastNonAlloc(ray.origin, ray.direction, results, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
+        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask) =>
+            RaycastNonAlloc(origin, direction, results, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance, int layerMask)
+        {
+            var hits = new RaycastHit[64];
+            int n = RaycastNonAlloc(origin, direction, hits, maxDistance, layerMask);
+            hit = hits.Take(n).OrderBy(h => h.distance).FirstOrDefault();
+            return n > 0;
+        }
+
+        // Slab test in the box's own space; the ray parameter stays in world metres.
+        private static bool CastBox(BoxCollider box, Vector3 origin, Vector3 dir, float maxDistance, out RaycastHit hit)
+        {
+            hit = default;
+            Transform t = box.transform;
+            Vector3 o = t.InverseTransformPoint(origin) - box.center;
+            Vector3 d = t.InverseTransformPoint(origin + dir) - t.InverseTransformPoint(origin);
+            Vector3 half = box.size * 0.5f;
+            float near = 0f, far = maxDistance;
+            int axis = -1;
+            for (int i = 0; i < 3; i++)
+            {
+                if (Mathf.Abs(d[i]) < 1e-8f) { if (Mathf.Abs(o[i]) > half[i]) return false; continue; }
+                float a = (-half[i] - o[i]) / d[i], b = (half[i] - o[i]) / d[i];
+                if (a > b) { float s = a; a = b; b = s; }
+                if (a > near) { near = a; axis = i; }
+                far = Mathf.Min(far, b);
+                if (near > far) return false;
+            }
+            Vector3 normal = Vector3.zero;
+            if (axis >= 0) normal[axis] = d[axis] > 0f ? -1f : 1f;
+            hit = new RaycastHit { point = origin + dir * near, distance = near, normal = t.TransformDirection(normal).normalized, collider = box };
+            return true;
+        }
     }
 
     public struct Ray

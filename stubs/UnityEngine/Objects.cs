@@ -137,9 +137,9 @@ namespace UnityEngine
         {
             if (destroyed) return;
             foreach (Transform child in transform.children.ToArray()) child.gameObject.DestroyNow();
-            foreach (Component c in components.ToArray()) c.DestroyNow();
+            foreach (Component c in components.Where(c => !(c is Transform)).ToArray()) c.DestroyNow();
             transform.SetParent(null);
-            destroyed = true;
+            destroyed = transform.destroyed = true;
             EngineLoop.Unregister(this);
         }
 
