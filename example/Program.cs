@@ -29,6 +29,11 @@ internal static class Program
         Paths.ConfigPath = Path.Combine(dir, "config");
         Paths.PluginPath = Path.Combine(dir, "plugins");
         Directory.CreateDirectory(Paths.ConfigPath);
+        // The mod as installed: its Assets folder beside the DLL in plugins/KnotLog.
+        string installed = Path.Combine(Paths.PluginPath, KnotLog.KnotLogPlugin.PluginName, "Assets");
+        Directory.CreateDirectory(installed);
+        foreach (string file in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "Assets")))
+            File.Copy(file, Path.Combine(installed, Path.GetFileName(file)), true);
         BepInEx.Logging.Logger.Logged += (level, source, text) => Console.WriteLine("[" + level + ":" + source + "] " + text);
         MessageHud.Shown += (type, text) => Console.WriteLine("[" + type + "] " + text);
         Chat.Said += (talker, text) => Console.WriteLine("[say " + talker.name + "] " + text);
