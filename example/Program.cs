@@ -2,10 +2,12 @@
 // argument, or a temp folder), creates the game's managers and the plug-in on a GameObject as the
 // loader would, puts the local player at the stern of a ship under way with the chip log and the
 // patent log in the inventory, and steps frames of 1/30 s. Later arguments are "frame:action":
-// a button name (KnotLog_Heave, KnotLog_Count, KnotLog_Glass) pressed at that frame, or speed=N
+// a button name (KnotLog_Heave, KnotLog_Count, KnotLog_Glass) pressed at that frame, a hotbar key
+// (1 uses the chip log, 2 the patent log), or speed=N
 // (ship speed in m/s), save, logout, die, drop (the items leave the inventory). Options: --frames=N
-// (default 1500), --speed=N (default 4), --lang=German. With KNOTLOG_SELFTEST set the game's menu
-// starts instead, and the self test runs as it does in the game.
+// (default 1500), --speed=N (default 4), --lang=German, --second (a second player, owned by another peer,
+// stands beside the first; the network stand-in delivers him the state the first player's ZDO holds).
+// With KNOTLOG_SELFTEST set the game's menu starts instead, and the self test runs as it does in the game.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -13,9 +15,9 @@ using System.Linq;
 using BepInEx;
 using UnityEngine;
 
-internal static class Program
+public static class Program
 {
-    private const float Frame = 1f / 30f;
+    public const float Frame = 1f / 30f;
 
     private static int Main(string[] args)
     {
@@ -26,6 +28,58 @@ internal static class Program
         var actions = args.Where(a => a.Contains(":") && char.IsDigit(a[0]))
             .Select(a => (frame: int.Parse(a.Substring(0, a.IndexOf(':'))), what: a.Substring(a.IndexOf(':') + 1))).ToList();
 
+        BepInEx.Logging.Logger.Logged += (level, source, text) => Console.WriteLine("[" + level + ":" + source + "] " + text);
+        MessageHud.Shown += (type, text) => Console.WriteLine("[" + type + "] " + text);
+        Chat.Said += (talker, text) => Console.WriteLine("[say " + talker.name + "] " + text);
+        Console.WriteLine("Loading [" + KnotLog.KnotLogPlugin.PluginName + " " + KnotLog.KnotLogPlugin.PluginVersion + "]");
+        if (Load(dir, Option("lang", "English")))
+        {
+            // The self test drives menu and world itself; the host only runs frames until it quits.
+            for (int i = 0; i < 60 * 30 * 10 && !Application.isQuitting; i++) Step();
+            return 0;
+        }
+
+        Player player = SetSail(speed, out Rigidbody body);
+        var items = new[] { "KnotLog_ChipLog", "KnotLog_PatentLog" }
+            .Select(name => player.GetInventory().AddItem(name, 1, 1, 0, 0L, "")).Where(i => i != null).ToList();
+        foreach (var item in items) Console.WriteLine("[inventory] " + Localization.instance.Localize(item.m_shared.m_name));
+        Player mate = args.Contains("--second") ? Board("Mate", 2L, new Vector3(1f, 0.5f, -4.2f)) : null;
+        bool mateShown = false;
+
+        for (int frame = 1; frame <= frames; frame++)
+        {
+            foreach (var (_, what) in actions.Where(a => a.frame == frame))
+            {
+                if (what.StartsWith("speed=")) body.velocity = body.transform.forward * float.Parse(what.Substring(6), System.Globalization.CultureInfo.InvariantCulture);
+                else if (what == "save") Game.instance.SavePlayerProfile(false);
+                else if (what == "logout") Game.instance.Logout();
+                else if (what == "die") player.OnDeath();
+                else if (what == "drop") items.ForEach(i => player.GetInventory().RemoveItem(i));
+                else if (what.Length == 1 && char.IsDigit(what[0])) player.UseItem(null, items[what[0] - '1'], false); // hotbar key
+                else ZInput.PressButton(what);
+                Console.WriteLine("-- frame " + frame + " (" + (frame * Frame).ToString("0.0") + " s): " + what);
+            }
+            Step();
+            if (mate == null) continue;
+            mate.m_nview.GetZDO().Receive(player.m_nview.GetZDO());
+            if (mateShown != (mate.GetComponent<KnotLog.Net.RemoteLogView>() != null))
+                Console.WriteLine("[remote] " + ((mateShown = !mateShown) ? "Mate's log is drawn" : "Mate's log view removed") + " at frame " + frame);
+        }
+
+        Console.WriteLine("Logbook:");
+        foreach (var entry in KnotLog.Gameplay.ChipLogController.Logbook.Entries)
+            Console.WriteLine("  " + entry.Stamp + " " + entry.Knots.ToString("0.00") + " kn (" + entry.Kind + ", " + entry.Source + ")");
+        foreach (var item in items)
+            Console.WriteLine("Tooltip " + Localization.instance.Localize(item.m_shared.m_name) + ":\n" + Localization.instance.Localize(ItemDrop.ItemData.GetTooltip(item, 1, false, 0f, -1, true)));
+        return 0;
+    }
+
+    /// <summary>
+    /// Points BepInEx's folders at <paramref name="dir"/>, installs the mod's assets, creates the game's
+    /// managers, the plug-in as the loader does, then the game's scene. True when the self test runs.
+    /// </summary>
+    public static bool Load(string dir, string language)
+    {
         Paths.ConfigPath = Path.Combine(dir, "config");
         Paths.PluginPath = Path.Combine(dir, "plugins");
         Directory.CreateDirectory(Paths.ConfigPath);
@@ -34,10 +88,7 @@ internal static class Program
         Directory.CreateDirectory(installed);
         foreach (string file in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "Assets")))
             File.Copy(file, Path.Combine(installed, Path.GetFileName(file)), true);
-        BepInEx.Logging.Logger.Logged += (level, source, text) => Console.WriteLine("[" + level + ":" + source + "] " + text);
-        MessageHud.Shown += (type, text) => Console.WriteLine("[" + type + "] " + text);
-        Chat.Said += (talker, text) => Console.WriteLine("[say " + talker.name + "] " + text);
-        Localization.instance.SetLanguage(Option("lang", "English"));
+        Localization.instance.SetLanguage(language);
 
         // The game's managers and the vanilla prefab the mod's items are cloned from.
         var game = new GameObject("_GameMain");
@@ -49,67 +100,47 @@ internal static class Program
         ZNetScene.instance.Register(nails);
         ZNetScene.instance.Register(BuildPlayer("Player").gameObject);
 
-        var host = new GameObject("BepInEx_Manager");
-        // The loader announces each plug-in by its BepInPlugin attribute before creating it.
-        Console.WriteLine("Loading [" + KnotLog.KnotLogPlugin.PluginName + " " + KnotLog.KnotLogPlugin.PluginVersion + "]");
-        host.AddComponent<KnotLog.KnotLogPlugin>();
+        new GameObject("BepInEx_Manager").AddComponent<KnotLog.KnotLogPlugin>();
         // Then the game's scene wakes: the menu, and the object database with the vanilla items.
         bool selfTest = !string.IsNullOrEmpty(Environment.GetEnvironmentVariable("KNOTLOG_SELFTEST"));
         if (selfTest) new GameObject("FejdStartup").AddComponent<FejdStartup>();
         new GameObject("ObjectDB").AddComponent<ObjectDB>();
-        if (selfTest)
-        {
-            // The self test drives menu and world itself; the host only runs frames until it quits.
-            for (int i = 0; i < 60 * 30 * 10 && !Application.isQuitting; i++) Step();
-            return 0;
-        }
+        return selfTest;
+    }
 
-        // A ship at sea, far from the island, its deck 0.5 m above the water; the player at its stern.
+    private static Ship _ship;
+
+    /// <summary>A ship at sea, far from the island, under way at <paramref name="speed"/> m/s; the local player at its stern.</summary>
+    public static Player SetSail(float speed, out Rigidbody body)
+    {
         var shipGo = new GameObject("Karve");
         shipGo.SetActive(false);
         shipGo.transform.position = new Vector3(600f, 30f, 0f);
         shipGo.AddComponent<ZNetView>();
-        var body = shipGo.AddComponent<Rigidbody>();
+        body = shipGo.AddComponent<Rigidbody>();
         var hull = new GameObject("FloatCollider").AddComponent<BoxCollider>();
         hull.transform.SetParent(shipGo.transform, false);
         hull.size = new Vector3(3f, 1f, 10f);
-        shipGo.AddComponent<Ship>();
+        _ship = shipGo.AddComponent<Ship>();
         shipGo.SetActive(true);
         body.velocity = shipGo.transform.forward * speed;
-
-        Player player = BuildPlayer("Captain");
-        player.transform.position = shipGo.transform.TransformPoint(new Vector3(0f, 0.5f, -4.2f));
-        player.gameObject.SetActive(true);
+        Player player = Board("Captain", ZNet.LocalId, new Vector3(0f, 0.5f, -4.2f));
         Player.m_localPlayer = player;
-        player.SetPlayerName("Captain");
-        var items = new[] { "KnotLog_ChipLog", "KnotLog_PatentLog" }
-            .Select(name => player.GetInventory().AddItem(name, 1, 1, 0, 0L, "")).Where(i => i != null).ToList();
-        foreach (var item in items) Console.WriteLine("[inventory] " + Localization.instance.Localize(item.m_shared.m_name));
-
-        for (int frame = 1; frame <= frames; frame++)
-        {
-            foreach (var (_, what) in actions.Where(a => a.frame == frame))
-            {
-                if (what.StartsWith("speed=")) body.velocity = shipGo.transform.forward * float.Parse(what.Substring(6), System.Globalization.CultureInfo.InvariantCulture);
-                else if (what == "save") Game.instance.SavePlayerProfile(false);
-                else if (what == "logout") Game.instance.Logout();
-                else if (what == "die") player.OnDeath();
-                else if (what == "drop") items.ForEach(i => player.GetInventory().RemoveItem(i));
-                else ZInput.PressButton(what);
-                Console.WriteLine("-- frame " + frame + " (" + (frame * Frame).ToString("0.0") + " s): " + what);
-            }
-            Step();
-        }
-
-        Console.WriteLine("Logbook:");
-        foreach (var entry in KnotLog.Gameplay.ChipLogController.Logbook.Entries)
-            Console.WriteLine("  " + entry.Stamp + " " + entry.Knots.ToString("0.00") + " kn (" + entry.Kind + ", " + entry.Source + ")");
-        foreach (var item in items)
-            Console.WriteLine("Tooltip " + Localization.instance.Localize(item.m_shared.m_name) + ":\n" + Localization.instance.Localize(ItemDrop.ItemData.GetTooltip(item, 1, false, 0f, -1, true)));
-        return 0;
+        return player;
     }
 
-    private static void Step()
+    /// <summary>A player owned by peer <paramref name="owner"/>, standing on the ship's deck at <paramref name="deck"/>.</summary>
+    public static Player Board(string name, long owner, Vector3 deck)
+    {
+        Player player = BuildPlayer(name);
+        player.transform.position = _ship.transform.TransformPoint(deck);
+        player.gameObject.SetActive(true);
+        player.m_nview.SetOwner(owner);
+        player.SetPlayerName(name);
+        return player;
+    }
+
+    public static void Step()
     {
         EngineLoop.Step(Frame);
         ZInput.EndFrame();

@@ -65,6 +65,8 @@ public class ZDO
     public Vector3 GetVec3(int key, Vector3 d) => _values.TryGetValue(key, out object v) && v is Vector3 x ? x : d;
     public long GetLong(int key, long d = 0L) => _values.TryGetValue(key, out object v) && v is long l ? l : d;
     public string GetString(int key, string d = "") => _values.TryGetValue(key, out object v) && v is string s ? s : d;
+    /// <summary>What the network delivers for a remote peer's object: the values its sender's copy holds.</summary>
+    public void Receive(ZDO sent) { _values.Clear(); foreach (var kv in sent._values) _values[kv.Key] = kv.Value; }
     public ZDOID GetZDOID(string key) => new ZDOID(GetLong((key + "_u").GetStableHashCode()), (uint)GetLong((key + "_i").GetStableHashCode()));
 }
 
