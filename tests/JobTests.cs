@@ -1,0 +1,103 @@
+// One test a job, through the plug-in as the example host loads and drives it.
+using System.IO;
+using System.Linq;
+using HarmonyLib;
+using KnotLog.Core;
+using KnotLog.Gameplay;
+using KnotLog.Net;
+using UnityEngine;
+using Xunit;
+
+namespace KnotLog.Tests
+{
+    public class JobTests
+    {
+        private static PatentLogController Patent => PatentLogController.Instance;
+        private static ChipLogController Chip => ChipLogController.Instance;
+
+        [Fact]
+        public void PluginStartBindsSettingsButtonsItemsAndPatches()
+        {
+            string cfg = File.ReadAllText(Path.Combine(World.Dir, "config", KnotLogPlugin.PluginGuid + ".cfg"));
+            Assert.Contains("HeaveKey = L", cfg);
+            Assert.Contains("LogbookSize = 5", cfg);
+            Assert.Equal(new[] { KeyCode.L, KeyCode.K, KeyCode.J },
+                new[] { "KnotLog_Heave", "KnotLog_Count", "KnotLog_Glass" }.Select(ZInput.GetButtonKey));
+            foreach (string prefab in new[] { Items.ChipLogPrefab, Items.PatentLogPrefab })
+            {
+                var item = ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData;
+                Assert.NotEmpty(ObjectDB.instance.GetRecipe(item).m_resources);
+                Assert.NotNull(item.m_shared.m_icons.Single());
+            }
+            var patched = Harmony.GetAllPatchedMethods().Select(m => m.DeclaringType.Name + "." + m.Name).ToList();
+            Assert.Contains("Humanoid.UseItem", patched);
+            Assert.Contains("Game.SavePlayerProfile", patched);
+            Assert.Contains("Player.OnDeath", patched);
+        }
+
+        [Fact]
+        public void ChipLogReadingsFollowTheShipsSpeed()
+        {
+            foreach (float speed in new[] { 4f, 6f })
+            {
+                World.Ship.velocity = World.Ship.transform.forward * speed;
+                Assert.True(World.RunUntil(() => !Chip.IsActive && !Patent.IsDeployed, 60f));
+                var before = World.Newest;
+                World.Press("KnotLog_Heave");
+                Assert.True(World.RunUntil(() => World.Newest != before, 60f));
+                Assert.Equal(LogSource.ChipLog, World.Newest.Source);
+                Assert.InRange(World.Newest.Knots, LogMath.MetersPerSecondToKnots(speed) - 0.3, LogMath.MetersPerSecondToKnots(speed) + 0.3);
+            }
+            World.Ship.velocity = World.Ship.transform.forward * 4f;
+        }
+
+        [Fact]
+        public void HeaveWithoutTheItemsSaysSo()
+        {
+            Assert.True(World.RunUntil(() => !Chip.IsActive && !Patent.IsDeployed, 60f));
+            var inventory = World.Player.GetInventory();
+            inventory.RemoveItem(World.Chip);
+            inventory.RemoveItem(World.Patent);
+            World.Messages.Clear();
+            World.Press("KnotLog_Heave");
+            inventory.AddItem(World.Chip);
+            inventory.AddItem(World.Patent);
+            Assert.Contains("You need a chip log.", World.Messages);
+            Assert.False(Chip.IsActive);
+        }
+
+        [Fact]
+        public void PatentLogRegistersTheDistanceAndKeepsItsTotal()
+        {
+            Assert.True(World.RunUntil(() => !Chip.IsActive && !Patent.IsDeployed, 60f));
+            double TotalNm() => double.Parse(World.Patent.m_customData.TryGetValue("knotlog_total_nm", out string s) ? s : "0", System.Globalization.CultureInfo.InvariantCulture);
+            double before = TotalNm();
+            World.Player.UseItem(null, World.Patent, false);
+            Assert.True(Patent.IsDeployed);
+            World.Run(60f);
+            Game.instance.SavePlayerProfile(false);
+            double sailedNm = 60f * 4f / 1852f;
+            Assert.InRange(TotalNm() - before, sailedNm * 0.85, sailedNm * 1.05);
+            World.Player.UseItem(null, World.Patent, false);
+            Assert.True(World.RunUntil(() => !Patent.IsDeployed, 60f));
+            Assert.Equal(LogSource.PatentLog, World.Newest.Source);
+            Assert.InRange(World.Newest.Knots, 6.5, 8.2);
+            string tooltip = Localization.instance.Localize(ItemDrop.ItemData.GetTooltip(World.Patent, 1, false, 0f, -1, true));
+            Assert.Contains("Distance registered: " + TotalNm().ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) + " nm", tooltip);
+        }
+
+        [Fact]
+        public void SecondPlayersStreamedLogIsDrawnAndRemoved()
+        {
+            Assert.True(World.RunUntil(() => !Chip.IsActive && !Patent.IsDeployed, 60f));
+            Player mate = Program.Board("Mate", 2L, new Vector3(1f, 0.5f, -4.2f));
+            void Sync() => mate.m_nview.GetZDO().Receive(World.Player.m_nview.GetZDO());
+            World.Player.UseItem(null, World.Patent, false);
+            Assert.True(World.RunUntil(() => { Sync(); return mate.GetComponent<RemoteLogView>() != null; }, 5f));
+            Assert.Equal((int)Workflow.PatentState.Streaming, NetState.ReadPatentState(mate.m_nview.GetZDO()));
+            World.Player.UseItem(null, World.Patent, false);
+            Assert.True(World.RunUntil(() => { Sync(); return mate.GetComponent<RemoteLogView>() == null; }, 60f));
+            Object.DestroyImmediate(mate.gameObject);
+        }
+    }
+}
