@@ -95,10 +95,19 @@ public static class Program
         foreach (Type t in new[] { typeof(ZNet), typeof(ZNetScene), typeof(MessageHud), typeof(Hud), typeof(Chat), typeof(AudioMan),
                                    typeof(EnvMan), typeof(ZoneSystem), typeof(MonoUpdaters), typeof(Game) })
             game.AddComponent(t);
+        // Prefabs wait under an inactive root, so that only their instances wake.
+        var prefabs = new GameObject("Prefabs");
+        prefabs.SetActive(false);
         var nails = new GameObject("BronzeNails");
         nails.AddComponent<ItemDrop>().m_itemData.m_shared.m_name = "$item_bronzenails";
-        ZNetScene.instance.Register(nails);
-        ZNetScene.instance.Register(BuildPlayer("Player").gameObject);
+        foreach (GameObject prefab in new[] { nails, BuildPlayer("Player").gameObject, BuildShip() })
+        {
+            prefab.transform.SetParent(prefabs.transform, false);
+            prefab.SetActive(true);
+            ZNetScene.instance.Register(prefab);
+        }
+        // Entering a world from the menu spawns the local player on the island.
+        FejdStartup.LoadMainScene = () => Player.m_localPlayer = Spawn<Player>("Player", new Vector3(0f, 40f, 0f));
 
         new GameObject("BepInEx_Manager").AddComponent<KnotLog.KnotLogPlugin>();
         // Then the game's scene wakes: the menu, and the object database with the vanilla items.
@@ -113,17 +122,9 @@ public static class Program
     /// <summary>A ship at sea, far from the island, under way at <paramref name="speed"/> m/s; the local player at its stern.</summary>
     public static Player SetSail(float speed, out Rigidbody body)
     {
-        var shipGo = new GameObject("Karve");
-        shipGo.SetActive(false);
-        shipGo.transform.position = new Vector3(600f, 30f, 0f);
-        shipGo.AddComponent<ZNetView>();
-        body = shipGo.AddComponent<Rigidbody>();
-        var hull = new GameObject("FloatCollider").AddComponent<BoxCollider>();
-        hull.transform.SetParent(shipGo.transform, false);
-        hull.size = new Vector3(3f, 1f, 10f);
-        _ship = shipGo.AddComponent<Ship>();
-        shipGo.SetActive(true);
-        body.velocity = shipGo.transform.forward * speed;
+        _ship = Spawn<Ship>("Karve", new Vector3(600f, 30f, 0f));
+        body = _ship.GetComponent<Rigidbody>();
+        body.velocity = _ship.transform.forward * speed;
         Player player = Board("Captain", ZNet.LocalId, new Vector3(0f, 0.5f, -4.2f));
         Player.m_localPlayer = player;
         return player;
@@ -132,12 +133,27 @@ public static class Program
     /// <summary>A player owned by peer <paramref name="owner"/>, standing on the ship's deck at <paramref name="deck"/>.</summary>
     public static Player Board(string name, long owner, Vector3 deck)
     {
-        Player player = BuildPlayer(name);
-        player.transform.position = _ship.transform.TransformPoint(deck);
-        player.gameObject.SetActive(true);
+        Player player = Spawn<Player>("Player", _ship.transform.TransformPoint(deck));
         player.m_nview.SetOwner(owner);
         player.SetPlayerName(name);
         return player;
+    }
+
+    private static T Spawn<T>(string prefab, Vector3 at) where T : Component =>
+        UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at, Quaternion.identity).GetComponent<T>();
+
+    /// <summary>A karve as the game's prefab has it, as far as the mod looks: a net view, a body and the hull's float collider.</summary>
+    private static GameObject BuildShip()
+    {
+        var shipGo = new GameObject("Karve");
+        shipGo.SetActive(false);
+        shipGo.AddComponent<ZNetView>();
+        shipGo.AddComponent<Rigidbody>();
+        var hull = new GameObject("FloatCollider").AddComponent<BoxCollider>();
+        hull.transform.SetParent(shipGo.transform, false);
+        hull.size = new Vector3(3f, 1f, 10f);
+        shipGo.AddComponent<Ship>();
+        return shipGo;
     }
 
     public static void Step()
