@@ -4,7 +4,7 @@
 // patent log in the inventory, and steps frames of 1/30 s. Later arguments are "frame:action":
 // a button name (KnotLog_Heave, KnotLog_Count, KnotLog_Glass) pressed at that frame, a hotbar key
 // (1 uses the chip log, 2 the patent log), or speed=N
-// (ship speed in m/s), save, logout, die, drop (the items leave the inventory). Options: --frames=N
+// (ship speed in m/s), save, logout, die, drop (the items leave the inventory), hud (prints the HUD's text). Options: --frames=N
 // (default 1500), --speed=N (default 4), --lang=German, --second (a second player, owned by another peer,
 // stands beside the first; the network stand-in delivers him the state the first player's ZDO holds).
 // With KNOTLOG_SELFTEST set the game's menu starts instead, and the self test runs as it does in the game.
@@ -54,6 +54,9 @@ public static class Program
                 else if (what == "save") Game.instance.SavePlayerProfile(false);
                 else if (what == "logout") Game.instance.Logout();
                 else if (what == "die") player.OnDeath();
+                else if (what == "hud") // the HUD's text as it stands on screen
+                    Console.WriteLine("[HUD] " + string.Join(" | ", EngineLoop.AllGameObjects().Where(g => g.activeInHierarchy)
+                        .SelectMany(g => g.GetComponents<TMPro.TMP_Text>()).Where(t => t.enabled && !string.IsNullOrWhiteSpace(t.text)).Select(t => t.text.Trim())));
                 else if (what == "drop") items.ForEach(i => player.GetInventory().RemoveItem(i));
                 else if (what.Length == 1 && char.IsDigit(what[0])) player.UseItem(null, items[what[0] - '1'], false); // hotbar key
                 else ZInput.PressButton(what);
@@ -135,7 +138,7 @@ public static class Program
     {
         Player player = Spawn<Player>("Player", _ship.transform.TransformPoint(deck));
         player.m_nview.SetOwner(owner);
-        player.SetPlayerName(name);
+        player.SetPlayerName(player.name = name);
         return player;
     }
 

@@ -27,7 +27,7 @@ namespace UnityEngine
 
     public static class SystemInfo
     {
-        public static GraphicsDeviceType graphicsDeviceType { get; set; } = GraphicsDeviceType.Null;
+        public static GraphicsDeviceType graphicsDeviceType { get; set; } = GraphicsDeviceType.Vulkan; // a game in a window; a dedicated server has Null
     }
 
     public class Shader : Object
