@@ -44,6 +44,12 @@ namespace KnotLog.Tests
                 Assert.True(World.RunUntil(() => !Chip.IsActive && !Patent.IsDeployed, 60f));
                 var before = World.Newest;
                 World.Press("KnotLog_Heave");
+                World.Run(3f);
+                Transform arm = World.Player.GetComponentsInChildren<Transform>().First(t => t.name == "RightArm");
+                Assert.NotEqual(Quaternion.identity, arm.localRotation); // the arms hold the reel
+                var line = EngineLoop.AllGameObjects().Select(g => g.GetComponent<Visual.LogLine>()).Single(l => l != null && l.gameObject.activeInHierarchy).GetComponent<LineRenderer>();
+                var knot = EngineLoop.AllGameObjects().Select(g => g.GetComponent<Visual.ChipVisual>()).Single(c => c != null && c.gameObject.activeInHierarchy).BridleKnot;
+                Assert.InRange(Vector3.Distance(line.GetPosition(line.positionCount - 1), knot.position), 0f, 0.3f); // the line ends at the chip
                 Assert.True(World.RunUntil(() => World.Newest != before, 60f));
                 Assert.Equal(LogSource.ChipLog, World.Newest.Source);
                 Assert.InRange(World.Newest.Knots, LogMath.MetersPerSecondToKnots(speed) - 0.3, LogMath.MetersPerSecondToKnots(speed) + 0.3);
