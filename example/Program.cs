@@ -98,6 +98,7 @@ public static class Program
         foreach (Type t in new[] { typeof(ZNet), typeof(ZNetScene), typeof(MessageHud), typeof(Hud), typeof(Chat), typeof(AudioMan),
                                    typeof(EnvMan), typeof(ZoneSystem), typeof(MonoUpdaters), typeof(Game) })
             game.AddComponent(t);
+        new GameObject("Main Camera").AddComponent<Camera>();
         // Prefabs wait under an inactive root, so that only their instances wake.
         var prefabs = new GameObject("Prefabs");
         prefabs.SetActive(false);
