@@ -3,13 +3,13 @@
 // loader would, puts the local player at the stern of a ship under way with the chip log and the
 // patent log in the inventory, and steps frames of 1/30 s. Later arguments are "frame:action":
 // a button name (KnotLog_Heave, KnotLog_Count, KnotLog_Glass) pressed at that frame, a hotbar key
-// (1 uses the chip log, 2 the patent log), or speed=N
-// (ship speed in m/s), save, logout, die, drop (the items leave the inventory), hud (prints the HUD's text). Options: --frames=N
-// (default 1500), --speed=N (default 4), --lang=German, --second (a second player, owned by another peer,
-// stands beside the first; the network stand-in delivers him the state the first player's ZDO holds).
-// With KNOTLOG_SELFTEST set the game's menu starts instead, and the self test runs as it does in the game.
+// (1 uses the chip log, 2 the patent log), speed=N (ship speed in m/s), save, logout, die, drop
+// (the items leave the inventory) or hud (prints the HUD's text). Options: --frames=N (default
+// 1500), --speed=N (default 4), --lang=German, --second (a second player, owned by another peer,
+// stands beside the first; the network stand-in delivers him the state the first player's ZDO
+// holds). With KNOTLOG_SELFTEST set the game's menu starts instead, and the self test runs as it
+// does in the game.
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using BepInEx;
