@@ -64,6 +64,28 @@ namespace KnotLog.Tests
         }
 
         [Fact]
+        public void ManualCountingReadsTheKnotsCountedDuringTheGlass()
+        {
+            var chip = ChipLogController.Instance;
+            Assert.True(World.RunUntil(() => !chip.IsActive && !PatentLogController.Instance.IsDeployed, 60f));
+            Cfg.Counting.Value = CountingMode.Manual;
+            try
+            {
+                var before = World.Newest;
+                World.Press("KnotLog_Heave");
+                World.Press("KnotLog_Count"); // before the glass is turned: not counted
+                Assert.True(World.RunUntil(() => chip.Phase == LogPhase.Timing, 30f));
+                for (int knot = 0; knot < 3; knot++) World.Press("KnotLog_Count");
+                Assert.True(World.RunUntil(() => World.Newest != before, 60f));
+                Assert.InRange(World.Newest.Knots, 3.0, 4.0);
+            }
+            finally
+            {
+                Cfg.Counting.Value = CountingMode.Automatic;
+            }
+        }
+
+        [Fact]
         public void NetSnapshotsRoundTripQuantizedAndClear()
         {
             var zdo = new ZDO(1L);
