@@ -31,6 +31,8 @@ public static class Program
         BepInEx.Logging.Logger.Logged += (level, source, text) => Console.WriteLine("[" + level + ":" + source + "] " + text);
         MessageHud.Shown += (type, text) => Console.WriteLine("[" + type + "] " + text);
         Chat.Said += (talker, text) => Console.WriteLine("[say " + talker.name + "] " + text);
+        var heard = new System.Collections.Generic.HashSet<string>(); // each sound is printed the first time it plays
+        AudioSource.Played += (source, clip) => { if (clip != null && heard.Add(clip.name)) Console.WriteLine("[sound] " + clip.name); };
         Console.WriteLine("Loading [" + KnotLog.KnotLogPlugin.PluginName + " " + KnotLog.KnotLogPlugin.PluginVersion + "]");
         if (Load(dir, Option("lang", "English")))
         {

@@ -38,6 +38,8 @@ namespace KnotLog.Tests
         [Fact]
         public void ChipLogReadingsFollowTheShipsSpeed()
         {
+            var played = new System.Collections.Generic.List<string>();
+            AudioSource.Played += (source, clip) => played.Add(clip.name);
             foreach (float speed in new[] { 4f, 6f })
             {
                 World.Ship.velocity = World.Ship.transform.forward * speed;
@@ -55,6 +57,7 @@ namespace KnotLog.Tests
                 Assert.InRange(World.Newest.Knots, LogMath.MetersPerSecondToKnots(speed) - 0.3, LogMath.MetersPerSecondToKnots(speed) + 0.3);
             }
             World.Ship.velocity = World.Ship.transform.forward * 4f;
+            Assert.Contains(played, name => name.StartsWith("KnotLog_Throw"));
         }
 
         [Fact]

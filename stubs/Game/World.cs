@@ -130,6 +130,8 @@ public class AudioMan : MonoBehaviour
     public Vector3 m_listenerPos;
     public static float SFXVolume { get; set; } = 1f;
     private void Awake() { instance = this; }
+    /// <summary>The listener goes with the local player, as the game's camera does.</summary>
+    private void LateUpdate() { if (Player.m_localPlayer) m_listenerPos = Player.m_localPlayer.transform.position; }
     public static float GetSFXVolume() => SFXVolume;
 }
 
