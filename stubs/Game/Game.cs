@@ -193,7 +193,7 @@ public class ItemDrop : MonoBehaviour
         public static string GetTooltip(ItemData item, int qualityLevel, bool crafting, float worldLevel, int stackOverride, bool fullDescription)
         {
             string text = Localization.instance != null ? Localization.instance.Localize(item.m_shared.m_description) : item.m_shared.m_description;
-            return text + "\n$item_weight: " + (item.m_shared.m_weight * item.m_stack).ToString("0.0", System.Globalization.CultureInfo.InvariantCulture);
+            return text + "\nWeight: " + (item.m_shared.m_weight * item.m_stack).ToString("0.0", System.Globalization.CultureInfo.InvariantCulture);
         }
         public string GetTooltip(int stackOverride = -1) => GetTooltip(this, m_quality, false, 0f, stackOverride, true);
     }
