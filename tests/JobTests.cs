@@ -39,11 +39,12 @@ namespace KnotLog.Tests
         public void ChipLogReadingsFollowTheShipsSpeed()
         {
             var played = new System.Collections.Generic.List<string>();
-            AudioSource.Played += (source, clip) => played.Add(clip.name);
+            System.Action<AudioSource, AudioClip> heard = (source, clip) => played.Add(clip.name);
+            AudioSource.Played += heard;
             foreach (float speed in new[] { 4f, 6f })
             {
                 World.Ship.velocity = World.Ship.transform.forward * speed;
-                Assert.True(World.RunUntil(() => !Chip.IsActive && !Patent.IsDeployed, 60f));
+                Assert.True(World.RunUntilIdle());
                 var before = World.Newest;
                 World.Press("KnotLog_Heave");
                 World.Run(3f);
@@ -57,13 +58,14 @@ namespace KnotLog.Tests
                 Assert.InRange(World.Newest.Knots, LogMath.MetersPerSecondToKnots(speed) - 0.3, LogMath.MetersPerSecondToKnots(speed) + 0.3);
             }
             World.Ship.velocity = World.Ship.transform.forward * 4f;
+            AudioSource.Played -= heard;
             Assert.Contains(played, name => name.StartsWith("KnotLog_Throw"));
         }
 
         [Fact]
         public void HeaveWithoutTheItemsSaysSo()
         {
-            Assert.True(World.RunUntil(() => !Chip.IsActive && !Patent.IsDeployed, 60f));
+            Assert.True(World.RunUntilIdle());
             var inventory = World.Player.GetInventory();
             inventory.RemoveItem(World.Chip);
             inventory.RemoveItem(World.Patent);
@@ -78,7 +80,7 @@ namespace KnotLog.Tests
         [Fact]
         public void PatentLogRegistersTheDistanceAndKeepsItsTotal()
         {
-            Assert.True(World.RunUntil(() => !Chip.IsActive && !Patent.IsDeployed, 60f));
+            Assert.True(World.RunUntilIdle());
             double TotalNm() => double.Parse(World.Patent.m_customData.TryGetValue("knotlog_total_nm", out string s) ? s : "0", System.Globalization.CultureInfo.InvariantCulture);
             double before = TotalNm();
             World.Player.UseItem(null, World.Patent, false);
@@ -98,7 +100,7 @@ namespace KnotLog.Tests
         [Fact]
         public void SecondPlayersStreamedLogIsDrawnAndRemoved()
         {
-            Assert.True(World.RunUntil(() => !Chip.IsActive && !Patent.IsDeployed, 60f));
+            Assert.True(World.RunUntilIdle());
             Player mate = Program.Board("Mate", 2L, new Vector3(1f, 0.5f, -4.2f));
             void Sync() => mate.m_nview.GetZDO().Receive(World.Player.m_nview.GetZDO());
             World.Player.UseItem(null, World.Patent, false);

@@ -10,16 +10,15 @@ namespace KnotLog.Tests
 {
     public class ProcessTests
     {
-        private static string Start(string dir, params (string name, string value)[] env)
+        private static void Start(string dir, params (string name, string value)[] env)
         {
             var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false };
             foreach (string arg in new[] { Path.Combine(AppContext.BaseDirectory, "Example.dll"), dir, "--frames=1" }) start.ArgumentList.Add(arg);
             foreach (var (name, value) in env) start.Environment[name] = value;
             using Process process = Process.Start(start);
-            string output = process.StandardOutput.ReadToEnd();
+            process.StandardOutput.ReadToEnd(); // drained, so a full pipe cannot stall the host
             process.WaitForExit();
             Assert.Equal(0, process.ExitCode);
-            return output;
         }
 
         private static string NewDir() => Path.Combine(Path.GetTempPath(), "knotlog-run-" + Guid.NewGuid().ToString("N"));

@@ -47,7 +47,7 @@ namespace KnotLog.Tests
         public void ShortGlassReadsTheSameSpeedAndSwitchesOnlyWhileIdle()
         {
             var chip = ChipLogController.Instance;
-            Assert.True(World.RunUntil(() => !chip.IsActive && !PatentLogController.Instance.IsDeployed, 60f));
+            Assert.True(World.RunUntilIdle());
             World.Press("KnotLog_Glass");
             Assert.True(chip.IsShortGlass);
             var before = World.Newest;
@@ -56,8 +56,6 @@ namespace KnotLog.Tests
             Assert.True(chip.IsShortGlass);
             Assert.True(World.RunUntil(() => World.Newest != before, 60f));
             Assert.InRange(World.Newest.Knots, 7.5, 8.1);
-            World.Messages.Clear();
-            World.Press("KnotLog_Count");
             Assert.True(World.RunUntil(() => !chip.IsActive, 60f));
             World.Press("KnotLog_Glass");
             Assert.False(chip.IsShortGlass);
@@ -67,7 +65,7 @@ namespace KnotLog.Tests
         public void ManualCountingReadsTheKnotsCountedDuringTheGlass()
         {
             var chip = ChipLogController.Instance;
-            Assert.True(World.RunUntil(() => !chip.IsActive && !PatentLogController.Instance.IsDeployed, 60f));
+            Assert.True(World.RunUntilIdle());
             Cfg.Counting.Value = CountingMode.Manual;
             try
             {

@@ -44,6 +44,10 @@ namespace KnotLog.Tests
             return done();
         }
 
+        /// <summary>Steps frames until neither log is out; returns whether that happened within a minute.</summary>
+        public static bool RunUntilIdle() =>
+            RunUntil(() => !Gameplay.ChipLogController.Instance.IsActive && !Gameplay.PatentLogController.Instance.IsDeployed, 60f);
+
         public static void Press(string button)
         {
             ZInput.PressButton(button);
