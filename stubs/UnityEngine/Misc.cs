@@ -49,20 +49,10 @@ namespace UnityEngine
         public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction q)
         {
             int n = 0;
+            Vector3 dir = direction.normalized;
             foreach (BoxCollider box in Object.FindObjectsOfType<BoxCollider>())
-                if (n < results.Length && box.enabled && CastBox(box, origin, direction.normalized, maxDistance, out results[n])) n++;
+                if (n < results.Length && box.enabled && CastBox(box, origin, dir, maxDistance, out results[n])) n++;
             return n;
-        }
-        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance, int layerMask) =>
-            RaycastNonAlloc(ray.origin, ray.direction, results, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
-        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask) =>
-            RaycastNonAlloc(origin, direction, results, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance, int layerMask)
-        {
-            var hits = new RaycastHit[64];
-            int n = RaycastNonAlloc(origin, direction, hits, maxDistance, layerMask);
-            hit = hits.Take(n).OrderBy(h => h.distance).FirstOrDefault();
-            return n > 0;
         }
 
         // Slab test in the box's own space; the ray parameter stays in world metres.
@@ -89,12 +79,6 @@ namespace UnityEngine
             hit = new RaycastHit { point = origin + dir * near, distance = near, normal = t.TransformDirection(normal).normalized, collider = box };
             return true;
         }
-    }
-
-    public struct Ray
-    {
-        public Vector3 origin, direction;
-        public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; this.direction = direction.normalized; }
     }
 
     public static class LayerMask
