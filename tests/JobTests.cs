@@ -46,6 +46,7 @@ namespace KnotLog.Tests
                 World.Ship.velocity = World.Ship.transform.forward * speed;
                 Assert.True(World.RunUntilIdle());
                 var before = World.Newest;
+                int halves = played.Count(name => name.StartsWith("KnotLog_HalfMarkTick"));
                 World.Press("KnotLog_Heave");
                 World.Run(3f);
                 Transform arm = World.Player.GetComponentsInChildren<Transform>().First(t => t.name == "RightArm");
@@ -56,6 +57,8 @@ namespace KnotLog.Tests
                 Assert.True(World.RunUntil(() => World.Newest != before, 60f));
                 Assert.Equal(LogSource.ChipLog, World.Newest.Source);
                 Assert.InRange(World.Newest.Knots, LogMath.MetersPerSecondToKnots(speed) - 0.3, LogMath.MetersPerSecondToKnots(speed) + 0.3);
+                // a half mark ticks at 0.5, 1.5, 2.5 … spacings past the stray
+                Assert.Equal((int)(World.Newest.Knots + 0.5), played.Count(name => name.StartsWith("KnotLog_HalfMarkTick")) - halves);
             }
             World.Ship.velocity = World.Ship.transform.forward * 4f;
             AudioSource.Played -= heard;

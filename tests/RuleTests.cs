@@ -41,6 +41,19 @@ namespace KnotLog.Tests
             Cfg.LogbookSize.Value = 0;
             Assert.Equal(1, book.Capacity);
             Cfg.LogbookSize.Value = 5;
+
+            // the HUD's book pops up for a changed list only: not for one resent past its twelve
+            // rows, nor for one whose entry has no stamp
+            bool Shown() => EngineLoop.AllGameObjects().Any(g => g.name == "Logbook" && g.activeInHierarchy);
+            foreach (int count in new[] { 13, 1 })
+            {
+                var entries = Enumerable.Range(0, count).Select(i => new LogbookEntry { Knots = i, Stamp = count > 1 ? "Day 0" : null }).ToList();
+                UI.LogHud.SetLogbook(entries);
+                Assert.True(World.RunUntil(Shown, 1f) && World.RunUntil(() => !Shown(), 30f));
+                UI.LogHud.SetLogbook(entries);
+                World.Run(1f);
+                Assert.False(Shown());
+            }
         }
 
         [Fact]

@@ -330,7 +330,7 @@ namespace KnotLog.Core
             int mark = LogMath.KnotsPassed(PastStray, spacing);
             // Shifting by half a spacing counts half marks with the same rule: at 14.4 m spacing
             // they fall at 7.2, 21.6, 36 m.
-            int half = LogMath.KnotsPassed(PastStray - spacing * 0.5, spacing);
+            int half = LogMath.KnotsPassed(PastStray + spacing * 0.5, spacing);
 
             // Loops catch up when a fast tick passes several marks at once.
             while (KnotsPassed < mark) { KnotsPassed++; KnotPassed?.Invoke(KnotsPassed); }

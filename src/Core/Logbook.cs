@@ -2,6 +2,7 @@
  * Keeps the most recent readings, newest first, dropping the oldest once more than Capacity are
  * held.
  */
+using System;
 using System.Collections.Generic;
 
 namespace KnotLog.Core
@@ -35,7 +36,7 @@ namespace KnotLog.Core
         {
             // Newest goes to the front, so removals from the end drop the oldest.
             _entries.Insert(0, e);
-            while (_entries.Count > Capacity) _entries.RemoveAt(_entries.Count - 1);
+            while (_entries.Count > Math.Max(0, Capacity)) _entries.RemoveAt(_entries.Count - 1);
         }
 
         public void Clear() => _entries.Clear();

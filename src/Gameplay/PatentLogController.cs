@@ -155,7 +155,8 @@ namespace KnotLog.Gameplay
 
         private void OnDestroy()
         {
-            // Arms are not released here.
+            // A log still out keeps its distance. Arms are not released here.
+            if (_state != State.Idle) SaveTotal();
             Cleanup(false);
             if (Instance == this) Instance = null;
         }

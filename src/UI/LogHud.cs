@@ -551,17 +551,19 @@ public static class LogHud
 
     private static bool SameEntries(IReadOnlyList<LogbookEntry> src)
     {
-        // A null list counts as empty. Any null entry makes the lists differ.
-        int n = src?.Count ?? 0;
-        if (n != Entries.Count) return false;
-        for (int i = 0; i < n; i++)
+        // A null list counts as empty. Null entries, entries past the cap and a null stamp are
+        // taken as CopyEntries stores them.
+        int n = src?.Count ?? 0, j = 0;
+        for (int i = 0; i < n && j < MaxLogbook; i++)
         {
-            var a = src![i]; var b = Entries[i];
-            if (a == null) return false;
+            var a = src![i];
+            if (a == null) continue;
+            if (j == Entries.Count) return false;
+            var b = Entries[j++];
             if (a.Knots != b.Knots || a.Kind != b.Kind || a.Source != b.Source ||
-                !string.Equals(a.Stamp, b.Stamp)) return false;
+                !string.Equals(a.Stamp ?? "", b.Stamp)) return false;
         }
-        return true;
+        return j == Entries.Count;
     }
 
     private static void CopyEntries(IReadOnlyList<LogbookEntry> src)

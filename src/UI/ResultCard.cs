@@ -141,8 +141,9 @@ namespace KnotLog.UI
             Rt.gameObject.SetActive(true);
             // The readout lasts at least half a second, even if seconds is zero or negative.
             _remaining = Mathf.Max(0.5f, seconds);
-            // punch restarts the pop-in from age 0; otherwise 9 places the card past it.
-            _age = punch ? 0f : 9f;
+            // punch restarts the pop-in from age 0; otherwise a pop-in still running is moved to its
+            // end, where the next Tick settles glow and scale, and a finished one stays finished.
+            _age = punch ? 0f : Mathf.Max(_age, 1.99f);
 
             bool chip = r.Source == LogSource.ChipLog;
             var icon = chip ? _chipIcon : _patentIcon;

@@ -56,6 +56,7 @@ namespace KnotLog.Visual
         private bool _hasLine;
         private bool _reelOn;
         private bool _warned;
+        private bool _waterRegime;
         private float _paidOut;
         /// <summary>
         /// Starts at -1 so the first ApplyMain always builds a width curve, since its far factor is
@@ -413,6 +414,7 @@ namespace KnotLog.Visual
             // water. Anything else is drawn as a free span.
             bool sub = !float.IsNaN(waterline) && !float.IsNaN(waterAtHead)
                 && chip.y <= waterAtHead + 0.35f && length >= 0.5f && hand.y >= waterline + 0.1f;
+            _waterRegime = sub;
 
             if (!sub)
             {
@@ -614,9 +616,9 @@ namespace KnotLog.Visual
                 tan = Vector3.forward;
             }
 
-            // Any segment that starts at or after slot AirCount-1, the touchdown slot, is reported
-            // as on water.
-            onWater = lo >= AirCount - 1;
+            // In the water regime, any segment that starts at or after slot AirCount-1, the
+            // touchdown slot, is reported as on water; a free span is never on water.
+            onWater = _waterRegime && lo >= AirCount - 1;
         }
 
         private void PlaceMarks(Vector3 hand, float paidOut, float strayLength, float knotSpacing)

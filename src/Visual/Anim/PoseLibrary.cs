@@ -226,8 +226,8 @@ internal static class PoseLibrary
         return new PoseSample
         {
             Left = new ArmTarget(left_offset * LeftAloftUpper,
-                                 right_upper_off * (left_offset * LeftAloftFore), 0.85f),
-            Right = new ArmTarget(right_fore_off * RightHoldUpper,
+                                 left_offset * LeftAloftFore, 0.85f),
+            Right = new ArmTarget(right_upper_off * RightHoldUpper,
                                   right_fore_off * RightHoldFore, 0.75f),
             Yaw = 0,
             Pitch = -1.5f + 1f * Mathf.Sin((Mathf.PI / 2f) * c.Time),
