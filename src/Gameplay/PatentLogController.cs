@@ -156,8 +156,7 @@ namespace KnotLog.Gameplay
         private void OnDestroy()
         {
             // A log still out keeps its distance. Arms are not released here.
-            if (_state != State.Idle) SaveTotal();
-            Cleanup(false);
+            ForceStop();
             if (Instance == this) Instance = null;
         }
 

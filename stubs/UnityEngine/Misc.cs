@@ -60,8 +60,9 @@ namespace UnityEngine
         {
             hit = default;
             Transform t = box.transform;
-            Vector3 o = t.InverseTransformPoint(origin) - box.center;
-            Vector3 d = t.InverseTransformPoint(origin + dir) - t.InverseTransformPoint(origin);
+            Vector3 local = t.InverseTransformPoint(origin);
+            Vector3 o = local - box.center;
+            Vector3 d = t.InverseTransformPoint(origin + dir) - local;
             Vector3 half = box.size * 0.5f;
             float near = 0f, far = maxDistance;
             int axis = -1;
