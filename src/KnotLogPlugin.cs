@@ -239,7 +239,7 @@ namespace KnotLog
             if (ZInput.GetButtonDown(_heaveButton.Name))
             {
                 // Prefer the rig already streamed; otherwise heave whichever the player carries.
-                bool haveChip = Items.Find(player, "$item_knotlog_chiplog") != null;
+                bool haveChip = Items.Find(player, Items.ChipLogToken) != null;
                 if (chip != null && chip.IsActive)
                 {
                     chip.OnUse();
@@ -252,7 +252,7 @@ namespace KnotLog
                 {
                     chip.OnUse();
                 }
-                else if (patent != null && Items.Find(player, "$item_knotlog_patentlog") != null)
+                else if (patent != null && Items.Find(player, Items.PatentLogToken) != null)
                 {
                     patent.OnUse(null);
                 }
@@ -269,7 +269,7 @@ namespace KnotLog
 
             // The glass can only be switched between measurements and while a chip log is carried.
             if (chip != null && ZInput.GetButtonDown(_glassButton.Name) && !chip.IsActive &&
-                Items.Find(player, "$item_knotlog_chiplog") != null)
+                Items.Find(player, Items.ChipLogToken) != null)
             {
                 chip.OnGlassKey();
             }

@@ -63,12 +63,10 @@ namespace KnotLog
             // own text.
             foreach ((string Token, string En, string De) row in src)
             {
-                string Token = row.Token, En = row.En, De = row.De;
-
                 // Assignment rather than Add, so a duplicate token overwrites the earlier text
                 // instead of throwing.
-                en[Token] = En;
-                de[Token] = De;
+                en[row.Token] = row.En;
+                de[row.Token] = row.De;
             }
         }
 

@@ -344,7 +344,7 @@ namespace KnotLog.Core
             double counted = past / s.KnotSpacing;
 
             // Scale for a line marked for a different glass than the one timed.
-            double pageScale = s.LineMarkedForSeconds / s.GlassSeconds;
+            double glassScale = s.LineMarkedForSeconds / s.GlassSeconds;
             int trueCounted = LogMath.KnotsPassed(past, s.KnotSpacing);
 
             // With 36 m past the stray at 14.4 m spacing, counted is 2.5, trueCounted 2 and frac
@@ -364,9 +364,8 @@ namespace KnotLog.Core
             {
                 // The entry keeps the player's tally in manual mode, but Knots below comes from
                 // the measured line in either mode.
-                int counted2 = s.Mode == CountingMode.Manual ? ManualCount : trueCounted;
-                r.KnotsCounted = counted2;
-                r.Knots = counted * pageScale;
+                r.KnotsCounted = s.Mode == CountingMode.Manual ? ManualCount : trueCounted;
+                r.Knots = counted * glassScale;
                 return r;
             }
 
@@ -375,13 +374,13 @@ namespace KnotLog.Core
                 r.KnotsCounted = ManualCount;
                 // The player's whole count plus the measured fraction: a tally of 3 with frac 0.5
                 // gives 3.5 knots before scaling.
-                r.Knots = (ManualCount + frac) * pageScale;
+                r.Knots = (ManualCount + frac) * glassScale;
             }
             else
             {
                 r.KnotsCounted = trueCounted;
                 // Automatic mode uses the exact line length, 2.5 knots in the 36 m case.
-                r.Knots = counted * pageScale;
+                r.Knots = counted * glassScale;
             }
             return r;
         }

@@ -121,8 +121,8 @@ namespace KnotLog.Dev
 
             // Reports whether both item prefabs are in ObjectDB, as two booleans; a null ObjectDB
             // reads as false rather than throwing.
-            _report.Add("items registered: chip=" + (ObjectDB.instance != null && ObjectDB.instance.GetItemPrefab("KnotLog_ChipLog") != null)
-                + " patent=" + (ObjectDB.instance != null && ObjectDB.instance.GetItemPrefab("KnotLog_PatentLog") != null));
+            _report.Add("items registered: chip=" + (ObjectDB.instance != null && ObjectDB.instance.GetItemPrefab(Items.ChipLogPrefab) != null)
+                + " patent=" + (ObjectDB.instance != null && ObjectDB.instance.GetItemPrefab(Items.PatentLogPrefab) != null));
 
             // Synchronous steps go through Step; the HUD and pose steps span several frames and go
             // through Safe instead.
@@ -588,9 +588,9 @@ namespace KnotLog.Dev
 
             // Slots 1 and 2 of the hotbar row; the on-screen message then lists the keys for the
             // hands-on test.
-            var inventory = ((Humanoid)p).GetInventory();
-            PutOnHotbar(inventory, "KnotLog_ChipLog", 1);
-            PutOnHotbar(inventory, "KnotLog_PatentLog", 2);
+            var inventory = p.GetInventory();
+            PutOnHotbar(inventory, Items.ChipLogPrefab, 1);
+            PutOnHotbar(inventory, Items.PatentLogPrefab, 2);
             yield return new WaitForSecondsRealtime(1.0f);
             p.Message(MessageHud.MessageType.Center, "KnotLog: [2] / [L] Logge   [3] Patentlog   [J] Glas wechseln\nAn das Ruder (E) und Segel setzen (W) – dann zurück ans Heck und loggen!", 0, null, false);
             KnotLogPlugin.Log.LogInfo("KnotLog play mode ready: ship " + shipPrefab.name + " at " + ship.transform.position);
@@ -602,7 +602,7 @@ namespace KnotLog.Dev
             // Looks for an existing item by its name token, picked from the prefab name; any other
             // prefab name is looked up with the patent log token. Nothing is added when the
             // inventory is null or the player already carries one.
-            if (inv == null || Items.Find(Player.m_localPlayer, prefab == "KnotLog_ChipLog" ? "$item_knotlog_chiplog" : "$item_knotlog_patentlog") != null)
+            if (inv == null || Items.Find(Player.m_localPlayer, prefab == Items.ChipLogPrefab ? Items.ChipLogToken : Items.PatentLogToken) != null)
                 return;
             if (inv.GetItemAt(slot, 0) == null)
             {
@@ -689,10 +689,10 @@ namespace KnotLog.Dev
             p.m_body.linearVelocity = Vector3.zero;
             p.SetLookDir(-ship.transform.forward, 0f);
             // the pusher holds the hull still first, then drives it at the test speed
-            var drifter = shipGo.AddComponent<ShipPusher>();
+            var pusher = shipGo.AddComponent<ShipPusher>();
             // Speed 0 cancels horizontal drift for the first 3 s while the player settles on deck;
             // the on-ship check is then reported before the ship moves.
-            drifter.Speed = 0f;
+            pusher.Speed = 0f;
             yield return new WaitForSecondsRealtime(3f);
             _report.Add("world: on ship = " + (ShipUtil.GetPlayerShip(p) == ship)
                         + " at lengthwise " + ShipUtil.LengthwisePosition(ship, p.transform.position).ToString("0.00"));
@@ -700,17 +700,17 @@ namespace KnotLog.Dev
                         + ship.transform.InverseTransformPoint(ShipUtil.SternPoint(ship, 0f)));
             // 4 m/s is the true speed every chip log and first patent log reading is compared
             // with; 8 s let the hull reach it before the measured speed is logged.
-            drifter.Speed = 4.0f;
+            pusher.Speed = TestSpeed;
             yield return new WaitForSecondsRealtime(8f);
             _report.Add("world: ship speed " + ship.GetSpeed().ToString("0.00") + " m/s");
 
             // a mirrored human standing next to the player (shows how a remote player's log looks)
             var mirror = SpawnMirror(p, ship);
-            var logbook = ((Humanoid)p).GetInventory();
+            var inventory = p.GetInventory();
             // Items are added straight to the inventory, anywhere; their tooltips are written to
             // the report as the player would read them.
-            var chipLog = logbook.AddItem("KnotLog_ChipLog", 1, 1, 0, 0L, "", false, false);
-            var patentLog = logbook.AddItem("KnotLog_PatentLog", 1, 1, 0, 0L, "", false, false);
+            var chipLog = inventory.AddItem(Items.ChipLogPrefab, 1, 1, 0, 0L, "", false, false);
+            var patentLog = inventory.AddItem(Items.PatentLogPrefab, 1, 1, 0, 0L, "", false, false);
             _report.Add("world: items added chip=" + (chipLog != null) + " patent=" + (patentLog != null));
             if (chipLog != null)
                 _report.Add("world: TOOLTIP chip log:\n" + ItemDrop.ItemData.GetTooltip(chipLog, 1, false, 0f, -1, false));
@@ -723,7 +723,7 @@ namespace KnotLog.Dev
             ChipLogController.Logbook.Clear();
             // Using the item goes through the game's normal item path; without the item the
             // controller is started directly.
-            if (chipLog != null) ((Humanoid)p).UseItem(null, chipLog, false);
+            if (chipLog != null) p.UseItem(null, chipLog, false);
             else ChipLogController.Instance.OnUse();
             _report.Add("world: chip log active = " + ChipLogController.Instance.IsActive);
             yield return new WaitForSecondsRealtime(0.35f);
@@ -794,7 +794,7 @@ namespace KnotLog.Dev
             if (ChipLogController.Logbook.Entries.Count > 0)
             {
                 double kn = ChipLogController.Logbook.Entries[0].Knots;
-                double truth = LogMath.MetersPerSecondToKnots(4.0);
+                double truth = LogMath.MetersPerSecondToKnots(TestSpeed);
                 // Error is the relative difference in percent: a reading of 7.6 kn against a true
                 // 8.0 kn would print -5.0%.
                 _report.Add($"world: CHIP LOG READING {kn:0.00} kn, true {truth:0.00} kn, error {(kn - truth) / truth * 100:0.0}% kind {ChipLogController.Logbook.Entries[0].Kind}");
@@ -819,7 +819,7 @@ namespace KnotLog.Dev
             UnityEngine.Object.Destroy(walker);
             while (ChipLogController.Instance.IsActive && Time.realtimeSinceStartup < timeout + 40f) yield return null;
             if (ChipLogController.Logbook.Entries.Count > 0)
-                _report.Add($"world: READING WHILE WALKING {ChipLogController.Logbook.Entries[0].Knots:0.00} kn (true {LogMath.MetersPerSecondToKnots(4.0):0.00})");
+                _report.Add($"world: READING WHILE WALKING {ChipLogController.Logbook.Entries[0].Knots:0.00} kn (true {LogMath.MetersPerSecondToKnots(TestSpeed):0.00})");
 
             // patent log: back at the stern, stream it from the item
             var board = ship.transform.TransformPoint(new Vector3(0.6f, 2.5f, -3f));
@@ -827,7 +827,7 @@ namespace KnotLog.Dev
             p.transform.position = board;
             p.m_body.position = board;
             yield return new WaitForSecondsRealtime(2f);
-            if (patentLog != null) ((Humanoid)p).UseItem(null, patentLog, false);
+            if (patentLog != null) p.UseItem(null, patentLog, false);
             _report.Add("world: patent deployed = " + PatentLogController.Instance.IsDeployed);
             yield return new WaitForSecondsRealtime(1.2f);
             yield return Views("w9_patent_streaming", p, ship);
@@ -873,32 +873,32 @@ namespace KnotLog.Dev
             yield return new WaitForSecondsRealtime(8f);
             yield return Views("w10_patent_out", p, ship);
             yield return Shot("w10_patent_screen");
-            _report.Add($"world: PATENT LOG {PatentLogController.Instance.ShownKnots:0.00} kn (true {LogMath.MetersPerSecondToKnots(4.0):0.00})");
+            _report.Add($"world: PATENT LOG {PatentLogController.Instance.ShownKnots:0.00} kn (true {LogMath.MetersPerSecondToKnots(TestSpeed):0.00})");
 
             // slow the boat to 1 m/s and read the patent log again
-            drifter.Speed = 1.0f;
+            pusher.Speed = 1.0f;
             yield return new WaitForSecondsRealtime(15f);
             _report.Add($"world: PATENT LOG after slowing to 1 m/s: {PatentLogController.Instance.ShownKnots:0.00} kn "
                         + $"(true {LogMath.MetersPerSecondToKnots(1.0):0.00})");
             // Reads the total from the item's custom data while the log is still out; "-" when the
             // key is missing or there is no item.
-            string r10Tot = patentLog != null && patentLog.m_customData.TryGetValue("knotlog_total_nm", out var r10) ? r10 : "-";
-            _report.Add("world: patent item total while out (flushed) = " + r10Tot);
+            string totalWhileOut = patentLog != null && patentLog.m_customData.TryGetValue(PatentLogController.TotalKey, out var flushed) ? flushed : "-";
+            _report.Add("world: patent item total while out (flushed) = " + totalWhileOut);
 
             // haul it in again; the item keeps its total
-            if (patentLog != null) ((Humanoid)p).UseItem(null, patentLog, false);
+            if (patentLog != null) p.UseItem(null, patentLog, false);
             yield return new WaitForSecondsRealtime(4f);
-            string r10Tot2 = patentLog != null && patentLog.m_customData.TryGetValue("knotlog_total_nm", out var r10b) ? r10b : "-";
-            _report.Add("world: patent deployed after haul = " + PatentLogController.Instance.IsDeployed + ", total " + r10Tot2 + " nm");
+            string totalAfterHaul = patentLog != null && patentLog.m_customData.TryGetValue(PatentLogController.TotalKey, out var hauled) ? hauled : "-";
+            _report.Add("world: patent deployed after haul = " + PatentLogController.Instance.IsDeployed + ", total " + totalAfterHaul + " nm");
 
             // the short glass at a higher speed
-            drifter.Speed = 9.0f;
+            pusher.Speed = 9.0f;
             yield return new WaitForSecondsRealtime(6.0f);
             ChipLogController.Logbook.Clear();
             ChipLogController.Instance.OnGlassKey();
             ChipLogController.Instance.OnUse();
-            float r6 = Time.realtimeSinceStartup + 90f;
-            while (ChipLogController.Instance.IsActive && Time.realtimeSinceStartup < r6)
+            float shortGlassTimeout = Time.realtimeSinceStartup + 90f;
+            while (ChipLogController.Instance.IsActive && Time.realtimeSinceStartup < shortGlassTimeout)
             {
                 // lastStem now serves as a one-shot flag: the views fire once Timing is reached
                 // and more than 6 s have passed since its last haul timestamp, then -1 blocks any

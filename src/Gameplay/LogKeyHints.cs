@@ -113,8 +113,8 @@ namespace KnotLog.Gameplay
             PatentLogController pl = PatentLogController.Instance;
             bool chipActive = chip != null && chip.IsActive;
             bool plDeployed = pl != null && pl.IsDeployed;
-            ItemDrop.ItemData chipItem = Items.Find(p, "$item_knotlog_chiplog");
-            ItemDrop.ItemData patentItem = Items.Find(p, "$item_knotlog_patentlog");
+            ItemDrop.ItemData chipItem = Items.Find(p, Items.ChipLogToken);
+            ItemDrop.ItemData patentItem = Items.Find(p, Items.PatentLogToken);
 
             // While a result is fading, offer the key that keeps it.
             if (LogHud.ResultFading && Key(Cfg.CountKey) != null)
@@ -297,7 +297,7 @@ namespace KnotLog.Gameplay
                 // The stored total is parsed with the invariant culture and shown to one decimal,
                 // so "12.34" shows as "12.3"; a missing or unparsable value leaves the line out.
                 if (item.m_customData != null
-                    && item.m_customData.TryGetValue("knotlog_total_nm", out string totalText)
+                    && item.m_customData.TryGetValue(PatentLogController.TotalKey, out string totalText)
                     && double.TryParse(totalText, NumberStyles.Float, CultureInfo.InvariantCulture, out double total))
                     sb.Append('\n').Append(Lang.T("knotlog_tip_patent_total", total.ToString("0.0")));
             }

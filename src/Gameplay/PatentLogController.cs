@@ -80,7 +80,7 @@ namespace KnotLog.Gameplay
         /// </summary>
         private enum State { Idle, Streaming, Out, Hauling }
 
-        private const string TotalKey = "knotlog_total_nm";
+        internal const string TotalKey = "knotlog_total_nm";
         /// <summary>
         /// _deploy takes this many seconds to run between 0 and 1, and the paid-out length is
         /// PatentLineLength times _deploy.
@@ -184,7 +184,7 @@ namespace KnotLog.Gameplay
             _ship = ship;
             // With no item passed, the inventory is searched. _item may still be null, and then no
             // total is read or saved.
-            _item = item ?? Items.Find(p, "$item_knotlog_patentlog");
+            _item = item ?? Items.Find(p, Items.PatentLogToken);
             _totalAtStart = ReadTotal(_item);
             // Every per-trip counter is reset so nothing carries over from an earlier deployment.
             _revolutions = 0; _revFraction = 0; _deploy = 0; _offShipTimer = 0;

@@ -142,37 +142,35 @@ namespace KnotLog.Gameplay
             var stern = SternPoint(ship, 0f);
             var aft = -tf.forward;
             float reach = HalfLength(ship);
-            float stepness;
-            RaycastHit unusedThatIsFine;
+            float aftOffset = 0f;
 
             // If there is hull over the stern point, walk aft to the last
             // spot that still hits it; otherwise walk forward to the first.
-            bool blockedAtStern = RaycastShip(ship, stern + Vector3.up * 8f, 16f, out unusedThatIsFine);
-            stepness = 0f;
+            bool blockedAtStern = RaycastShip(ship, stern + Vector3.up * 8f, 16f, out _);
             if (blockedAtStern)
             {
-                // The search steps aft in 0.25 increments up to 8, and stepness ends on the last
+                // The search steps aft in 0.25 increments up to 8, and aftOffset ends on the last
                 // hit. For example, hits from 0.25 to 1.5 and a miss at 1.75 give 1.5.
                 for (float probe = 0.25f; probe <= 8f; probe += 0.25f)
                 {
-                    if (!RaycastShip(ship, stern + aft * probe + Vector3.up * 8f, 16f, out unusedThatIsFine))
+                    if (!RaycastShip(ship, stern + aft * probe + Vector3.up * 8f, 16f, out _))
                         break;
-                    stepness = probe;
+                    aftOffset = probe;
                 }
             }
             else
             {
-                // Here stepness is negative, walking forward up to half the ship length. If
+                // Here aftOffset is negative, walking forward up to half the ship length. If
                 // nothing hits, it ends at the last probe.
                 for (float probe = 0.25f; probe <= reach; probe += 0.25f)
                 {
-                    stepness = -probe;
-                    if (RaycastShip(ship, stern + aft * -probe + Vector3.up * 8f, 16f, out unusedThatIsFine)) break;
+                    aftOffset = -probe;
+                    if (RaycastShip(ship, stern + aft * -probe + Vector3.up * 8f, 16f, out _)) break;
                 }
             }
             // The result is returned in ship-local space so it can be cached and turned back into
             // world space as the ship moves.
-            return tf.InverseTransformPoint(stern + aft * stepness);
+            return tf.InverseTransformPoint(stern + aft * aftOffset);
         }
 
         /// <summary>
