@@ -15,6 +15,7 @@ using KnotLog.Core;
 using KnotLog.Net;
 using KnotLog.UI;
 using KnotLog.Visual;
+using KnotLog.Workflow;
 using UnityEngine;
 using Object = UnityEngine.Object;
 using Random = UnityEngine.Random;
@@ -445,7 +446,7 @@ namespace KnotLog.Gameplay
                 for (int i = 1; i < _histCount; i++)
                 {
                     int idx = (newest - i + _histRevs.Length) % _histRevs.Length;
-                    if (_histTime[newest] - _histTime[idx] > 4f) break;
+                    if (_histTime[newest] - _histTime[idx] > SpeedWindow) break;
                     oldest = idx;
                 }
                 float span = _histTime[newest] - _histTime[oldest];
@@ -471,7 +472,7 @@ namespace KnotLog.Gameplay
         {
             // Trip miles are register meters divided by 1852. The total adds the miles saved
             // before this trip.
-            double tripNm = LogMath.RegisterMeters(_revolutions, Cfg.RotorPitch.Value, Cfg.RotorSlip.Value) / 1852d;
+            double tripNm = LogMath.RegisterMeters(_revolutions, Cfg.RotorPitch.Value, Cfg.RotorSlip.Value) / LogMath.MetersPerNauticalMile;
             _view.Knots = _knotsShown;
             _view.TripMiles = tripNm;
             _view.TotalMiles = _totalAtStart + tripNm;
@@ -542,9 +543,9 @@ namespace KnotLog.Gameplay
         private void WriteNet(float dt)
         {
             _netTimer -= dt;
-            int state = _state == State.Streaming ? 1
-                : _state == State.Out ? 2
-                : _state == State.Hauling ? 3 : 0;
+            int state = _state == State.Streaming ? (int)PatentState.Streaming
+                : _state == State.Out ? (int)PatentState.Deployed
+                : _state == State.Hauling ? (int)PatentState.Recovering : (int)PatentState.None;
             // The state is written at most every 0.1 s, but at once when the state code changes.
             if (_netTimer > 0f && state == _net.State) return;
             _netTimer = 0.1f;
@@ -599,7 +600,7 @@ namespace KnotLog.Gameplay
             // The tick counter resets even when nothing is written.
             _revsSinceFlush = 0;
             if (_state == State.Idle || _item == null || _item.m_customData == null) return;
-            double tripNm = LogMath.RegisterMeters(_revolutions, Cfg.RotorPitch.Value, Cfg.RotorSlip.Value) / 1852d;
+            double tripNm = LogMath.RegisterMeters(_revolutions, Cfg.RotorPitch.Value, Cfg.RotorSlip.Value) / LogMath.MetersPerNauticalMile;
             // The trip is not folded into _totalAtStart here, so repeated flushes don't count it
             // twice. The number is written with at most three decimals.
             _item.m_customData[TotalKey] = (_totalAtStart + tripNm).ToString("0.###", CultureInfo.InvariantCulture);
@@ -608,7 +609,7 @@ namespace KnotLog.Gameplay
         private void SaveTotal()
         {
             if (_item == null || _item.m_customData == null) return;
-            double tripNm = LogMath.RegisterMeters(_revolutions, Cfg.RotorPitch.Value, Cfg.RotorSlip.Value) / 1852d;
+            double tripNm = LogMath.RegisterMeters(_revolutions, Cfg.RotorPitch.Value, Cfg.RotorSlip.Value) / LogMath.MetersPerNauticalMile;
             _item.m_customData[TotalKey] = (_totalAtStart + tripNm).ToString("0.###", CultureInfo.InvariantCulture);
             // The trip is folded into the start total and the revolutions are zeroed, so a later
             // save or view does not count the same distance again.
@@ -620,7 +621,7 @@ namespace KnotLog.Gameplay
         {
             // _net.State is zeroed so that the next deployment's first WriteNet sends at once.
             if (_player != null) NetState.ClearPatent(NetState.OwnZdo(_player));
-            _net.State = 0;
+            _net.State = (int)PatentState.None;
             if (releaseArms) ReleaseArms();
             // The loop is detached from the register before the register is destroyed below.
             if (_rotorLoop != null) { _rotorLoop.transform.SetParent(null, true); _rotorLoop.Stop(); _rotorLoop = null; }

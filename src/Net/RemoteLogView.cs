@@ -69,7 +69,7 @@ namespace KnotLog.Net
                 }
                 // Only players with a nonzero chip phase or patent state get a view; the
                 // GetComponent check below stops a second view being added to the same player.
-                if (NetState.ReadChipPhase(zdo) == 0 && NetState.ReadPatentState(zdo) == 0)
+                if (NetState.ReadChipPhase(zdo) == (int)LogPhase.Idle && NetState.ReadPatentState(zdo) == (int)PatentState.None)
                 {
                     continue;
                 }
@@ -217,7 +217,7 @@ namespace KnotLog.Net
             UpdateChip(Time.deltaTime);
             UpdatePatent(Time.deltaTime);
 
-            if (_c.Phase == 0 && _p.State == 0)
+            if (_c.Phase == (int)LogPhase.Idle && _p.State == (int)PatentState.None)
             {
                 _idleTime += Time.deltaTime;
                 if (_idleTime > 3f)
@@ -237,7 +237,7 @@ namespace KnotLog.Net
         {
             // Phase 0 means the chip gear is put away; its props are removed and the pickup sound
             // plays.
-            if (_c.Phase == 0)
+            if (_c.Phase == (int)LogPhase.Idle)
             {
                 if (_chipActive)
                 {
@@ -390,7 +390,7 @@ namespace KnotLog.Net
             {
                 return;
             }
-            string text = call == 6
+            string text = call == (int)NetCall.Reading
                 ? Lang.T(CallTokens[call], LogMath.FormatQuarterKnots(_c.CallValue))
                 : Lang.T(CallTokens[call]);
             Chat.instance.SetNpcText(_player.gameObject, Vector3.up * 2.2f, 30f, 2.2f, "", text, false);

@@ -37,7 +37,7 @@ namespace KnotLog.Visual
         internal const float ReelAxleY = 0.195f;     // spool axis above the rest face
         /// <summary>
         /// Flanges are lathed at ±0.07 with thickness 0.012, so each outer face sits at 0.082, the
-        /// coreTopR used for the lagging boards and hub.
+        /// flangeFace used for the lagging boards and hub.
         /// </summary>
         internal const float FlangeX = 0.07f;        // flange centres out either side
         internal const float FlangeT = 0.012f;       // flange thickness
@@ -257,7 +257,7 @@ namespace KnotLog.Visual
             BuildReelFrame(set);
             set.Push(new Vector3(0f, ReelAxleY, 0f), Quaternion.identity);
             BuildReelSpool(set);
-            set.Push(Vector3.zero, Quaternion.identity, new Vector3(1f, 0.104f, 0.104f));
+            set.Push(Vector3.zero, Quaternion.identity, new Vector3(1f, WoundMaxR, WoundMaxR));
             BuildWound(set);
             set.Pop(); set.Pop(); set.Pop();
 
@@ -465,8 +465,8 @@ namespace KnotLog.Visual
                 new Vector2(0.0045f, 0.031f),
                 new Vector2(0.0045f, 0.033f),
                 new Vector2(0.0052f, CoreR),
-                new Vector2(0.004f, 0.036f),
-                new Vector2(0f, 0.036f)
+                new Vector2(0.004f, PegLen),
+                new Vector2(0f, PegLen)
             };
             MeshKit.LatheZ(s[Mats.DarkWood], Vector3.zero, pegProfile, 12, 1f, 3f, capEnd: true);
         }
@@ -555,20 +555,20 @@ namespace KnotLog.Visual
         {
             // The flange reaches FlangeR (0.12) with a rim lip; its thickness runs from 0 to
             // FlangeT along x.
-            var coreProfile = new List<Vector2>
+            var flangeProfile = new List<Vector2>
             {
                 new Vector2(0f, 0f),
                 new Vector2(0.116f, 0f),
                 new Vector2(0.116f, 0f),
-                new Vector2(0.12f, 0.003f),
-                new Vector2(0.12f, 0.009f),
+                new Vector2(FlangeR, 0.003f),
+                new Vector2(FlangeR, 0.009f),
                 new Vector2(0.116f, FlangeT),
                 new Vector2(0.116f, FlangeT),
                 new Vector2(0f, FlangeT)
             };
             // The hub profile rises 0.0135 along x from the flange's outer face and narrows from
             // radius 0.024 to the axis.
-            var plankProfile = new List<Vector2>
+            var hubProfile = new List<Vector2>
             {
                 new Vector2(0.024f, 0f),
                 new Vector2(0.024f, 0.009f),
@@ -582,25 +582,25 @@ namespace KnotLog.Visual
                 // and rivets are mirrored at ±FlangeX.
                 s.Push(Vector3.zero, side > 0 ? Quaternion.identity : Quaternion.Euler(0f, 180f, 0f));
                 // Lathed from x 0.07, so the flange spans 0.070 to 0.082.
-                MeshKit.LatheX(s[Mats.Wood], new Vector3(FlangeX, 0f, 0f), coreProfile, 40, MeshKit.Tiles(0.12f, 2f), 2f);
+                MeshKit.LatheX(s[Mats.Wood], new Vector3(FlangeX, 0f, 0f), flangeProfile, 40, MeshKit.Tiles(FlangeR, 2f), 2f);
 
                 // Crossed lagging boards on the outer face of the flange.
-                const float coreTopR = 0.082f;
-                // coreTopR (0.082) is FlangeX + FlangeT, the flange's outer face, so this 0.008
+                const float flangeFace = 0.082f;
+                // flangeFace (0.082) is FlangeX + FlangeT, the flange's outer face, so this 0.008
                 // board spans 0.082 to 0.090. The crossing board is 0.0078 thick at 0.0862 and
                 // turned 90° about x.
-                MeshKit.Box(s[Mats.Wood], new Vector3(coreTopR + 0.004f, 0f, 0f), new Vector3(0.008f, 0.21f, 0.022f), Quaternion.identity, 2f);
-                MeshKit.Box(s[Mats.Wood], new Vector3(coreTopR + 0.0042f, 0f, 0f), new Vector3(0.0078f, 0.21f, 0.022f), Quaternion.Euler(90f, 0f, 0f), 2f);
+                MeshKit.Box(s[Mats.Wood], new Vector3(flangeFace + 0.004f, 0f, 0f), new Vector3(0.008f, 0.21f, 0.022f), Quaternion.identity, 2f);
+                MeshKit.Box(s[Mats.Wood], new Vector3(flangeFace + 0.0042f, 0f, 0f), new Vector3(0.0078f, 0.21f, 0.022f), Quaternion.Euler(90f, 0f, 0f), 2f);
 
                 // Hub and its four iron rivets.
-                MeshKit.LatheX(s[Mats.DarkWood], new Vector3(coreTopR, 0f, 0f), plankProfile, 20, 1f, 4f);
+                MeshKit.LatheX(s[Mats.DarkWood], new Vector3(flangeFace, 0f, 0f), hubProfile, 20, 1f, 4f);
                 for (int k = 0; k < 4; k++)
                 {
                     // k = 0 to 3 places rivets at 0°, 90°, 180° and 270° on radius 0.09, on the
                     // board faces at x 0.0901.
                     float ang = k * Mathf.PI / 2f;
                     MeshKit.Ellipsoid(s[Mats.Iron],
-                        new Vector3(coreTopR + 0.0081f, Mathf.Cos(ang) * 0.09f, Mathf.Sin(ang) * 0.09f),
+                        new Vector3(flangeFace + 0.0081f, Mathf.Cos(ang) * 0.09f, Mathf.Sin(ang) * 0.09f),
                         new Vector3(0.0022f, 0.0048f, 0.0048f), Quaternion.identity, 10, 5);
                 }
                 s.Pop();
@@ -778,7 +778,7 @@ namespace KnotLog.Visual
             }
             MeshKit.LatheZ(s[Mats.Brass], new Vector3(0f, RegAxisY, 0f), cup, 40, 2f, 4f);
             // Shaft housing toward the flywheel.
-            var gear = new List<Vector2>
+            var housing = new List<Vector2>
             {
                 new Vector2(0f, -0.122f),
                 new Vector2(0.011f, -0.122f),
@@ -786,9 +786,8 @@ namespace KnotLog.Visual
                 new Vector2(0.013f, -0.109f)
             };
             // The housing spans z −0.122 to −0.109, behind the cup's end at −0.11.
-            MeshKit.LatheZ(s[Mats.Brass], new Vector3(0f, RegAxisY, 0f), gear, 20, 1f, 4f);
+            MeshKit.LatheZ(s[Mats.Brass], new Vector3(0f, RegAxisY, 0f), housing, 20, 1f, 4f);
             // Dial bezel, face and glass.
-            var dialTop = RegDialY;
             // Profile heights 0 to 0.0555 are relative to the axis height after the push to
             // RegDialZ. The inner step at (RegDialR, 0.0505) is where the dial face lies.
             var dial = new List<Vector2>
@@ -805,10 +804,10 @@ namespace KnotLog.Visual
             s.Push(new Vector3(0f, RegAxisY, RegDialZ), Quaternion.identity);
             MeshKit.Lathe(s[Mats.Brass], dial, 40, 2f, 4f);
             s.Pop();
-            MeshKit.Disc(s[Mats.DialFace], new Vector3(0f, dialTop, RegDialZ), RegDialR, 48, 0.43f, 180f);
+            MeshKit.Disc(s[Mats.DialFace], new Vector3(0f, RegDialY, RegDialZ), RegDialR, 48, 0.43f, 180f);
             // The glass lies 0.0042 above the face at 0.1527. Its radius of 0.0385 matches the
             // bezel lip's inner radius, whose top is at 0.098 + 0.0555 = 0.1535.
-            MeshKit.Disc(s[Mats.Glass], new Vector3(0f, dialTop + 0.0042f, RegDialZ), 0.0385f, 40, 0.5f, 0f);
+            MeshKit.Disc(s[Mats.Glass], new Vector3(0f, RegDialY + 0.0042f, RegDialZ), 0.0385f, 40, 0.5f, 0f);
             // The base spans y 0 to 0.025 and z −0.08 to 0.09, that is, 0.005 ± 0.085.
             MeshKit.Box(s[Mats.DarkWood], new Vector3(0f, 0.0125f, RegDialZ), new Vector3(0.085f, ChipT, 0.17f), Quaternion.identity, 3f);
             // Iron bands around the body, each on a bracket bolted to the base.
