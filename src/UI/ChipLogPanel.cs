@@ -949,7 +949,7 @@ namespace KnotLog.UI
                 // E.g. 10 columns: step 18.6, size 17.5, row height 12.55. 27 columns: step about
                 // 6.9, size about 6.5, row height about 5.3.
                 float size = Mathf.Min(17.5f, step * 0.95f);
-                float rowH = Mathf.Min(40f / 3f, size * 0.66f + 1f);
+                float rowH = Mathf.Min(GlyphAreaH / 3f, size * 0.66f + 1f);
                 for (int i = 0; i < n; i++)
                 {
                     RectTransform g = _glyphs[i].rectTransform;

@@ -125,7 +125,7 @@ namespace KnotLog.UI
             if (_english == null)
             {
                 _english = new Dictionary<string, string>();
-                foreach (var p in HudStrings.All) _english[p.Item1] = p.Item2;
+                foreach (var p in HudStrings.All) _english[p.Key] = p.En;
             }
             string v;
             // A key missing from the English table comes back unchanged.

@@ -4,7 +4,7 @@ namespace KnotLog.UI
     public static class HudStrings
     {
         /// <summary>(loc key, English, second language).</summary>
-        public static readonly (string Key, string En, string Sv)[] All = new[]
+        public static readonly (string Key, string En, string De)[] All = new[]
         {
             // chip log
             ("knotlog_hud_chiplog",        "Chip log",                              "Logge"),

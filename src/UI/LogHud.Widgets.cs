@@ -134,10 +134,10 @@ internal sealed class GlassToast : HudItem
 /// </summary>
 internal sealed class Callout
 {
-    public UnityEngine.RectTransform Rt;
-    private UnityEngine.RectTransform _body;
-    private UnityEngine.CanvasGroup _group;
-    private TMPro.TextMeshProUGUI _text;
+    public RectTransform Rt;
+    private RectTransform _body;
+    private CanvasGroup _group;
+    private TextMeshProUGUI _text;
     private UnityEngine.UI.Image _glow;
     private float _age = 99f; // start settled: a stray Tick before the first Play must not fire the callout
     /// <summary>
@@ -147,25 +147,25 @@ internal sealed class Callout
     public bool Active => _age < Duration;
     public const float Duration = 1.3f;
 
-    public void Build(UnityEngine.Transform parent)
+    public void Build(Transform parent)
     {
         Rt = Ui.Rect("Callout", parent);
         // The callout is pinned to the root's bottom-right corner, with its pivot at its own
         // bottom center. The x that Layout sets is therefore the horizontal center of the 420 wide
         // box.
-        Rt.anchorMin = Rt.anchorMax = new UnityEngine.Vector2(1f, 0f);
-        Rt.pivot = new UnityEngine.Vector2(0.5f, 0f);
-        Rt.sizeDelta = new UnityEngine.Vector2(420f, 84f);
+        Rt.anchorMin = Rt.anchorMax = new Vector2(1f, 0f);
+        Rt.pivot = new Vector2(0.5f, 0f);
+        Rt.sizeDelta = new Vector2(420f, 84f);
         _group = Ui.Group(Rt.gameObject);
         _group.alpha = 0f;
         _body = Ui.Stretch(Ui.Rect("Body", Rt), 0f, 0f, 0f, 0f);
-        _glow = Ui.Img(_body, "Glow", HudArt.Glow, new UnityEngine.Color(1f, 0.6f, 0.2f, 0.4f));
+        _glow = Ui.Img(_body, "Glow", HudArt.Glow, new Color(1f, 0.6f, 0.2f, 0.4f));
         Ui.Stretch(_glow.rectTransform, 40f, 4f, 40f, 4f);
         _text = Ui.AutoSize(Ui.Txt(_body, "Text", HudFont.Norse, 62, Ui.Gold,
-                                   TMPro.TextAlignmentOptions.Center), 28f);
+                                   TextAlignmentOptions.Center), 28f);
         // Overflow lets the text run past the rect instead of being cut, while it is zoomed up to
         // 1.75.
-        _text.overflowMode = TMPro.TextOverflowModes.Overflow;
+        _text.overflowMode = TextOverflowModes.Overflow;
         Ui.Stretch(_text.rectTransform, 0f, 0f, 0f, 0f);
         Rt.gameObject.SetActive(false);   // dormant until a call plays
     }
@@ -206,22 +206,21 @@ internal sealed class Callout
 
     private void Apply()
     {
-        float age = _age;
         // Zoom eases fast out toward its resting scale, the body rises a few pixels as it
         // finishes, and the alpha holds at peak until 0.75 s before fading to nothing.
-        float scale = Mathf.LerpUnclamped(1.75f, 1f, Anim.OutBack(age / 0.24f, 2.2f));
-        _body.localScale = new UnityEngine.Vector3(scale, scale, 1f);
-        _body.anchoredPosition = new UnityEngine.Vector2(0f, 16f * Anim.OutCubic(age / Duration));
+        float scale = Mathf.LerpUnclamped(1.75f, 1f, Anim.OutBack(_age / 0.24f, 2.2f));
+        _body.localScale = new Vector3(scale, scale, 1f);
+        _body.anchoredPosition = new Vector2(0f, 16f * Anim.OutCubic(_age / Duration));
         // Alpha ramps from 0 to 1 over 0.07 s, holds until 0.75 s, then falls over the last 0.55
         // s. At 1.025 s the smoothing argument is 0.5.
-        float a = age < 0.07f ? age / 0.07f
-                : age < 0.75f ? 1f
-                : 1f - Anim.Smooth((age - 0.75f) / (Duration - 0.75f));
+        float a = _age < 0.07f ? _age / 0.07f
+                : _age < 0.75f ? 1f
+                : 1f - Anim.Smooth((_age - 0.75f) / (Duration - 0.75f));
         _group.alpha = a;
         var c = _glow.color;
         // Each frame this replaces the glow alpha of 0.4 set in Build with a peak of 0.45 scaled
         // by Anim.Decay over 0.9 s.
-        c.a = 0.45f * Anim.Decay(age, 0.9f);
+        c.a = 0.45f * Anim.Decay(_age, 0.9f);
         _glow.color = c;
     }
 }

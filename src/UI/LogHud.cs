@@ -532,7 +532,7 @@ public static class LogHud
         float ps = _dial.Ease * (1f - cs);
         if (_chip.V > 0f) _chip.Rt.anchoredPosition = new Vector2(0f, bottom);
         if (_dial.V > 0f) _dial.Rt.anchoredPosition = new Vector2(-350f * cs, bottom);
-        float lane = Mathf.Max(cs * 190f, ps * 228f);
+        float lane = Mathf.Max(cs * ChipLogPanel.H, ps * PatentDial.H);
         bottom += lane + Gap * Mathf.Max(cs, ps);
 
         // The toast sits above the dials.
