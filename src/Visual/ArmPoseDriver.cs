@@ -447,7 +447,7 @@ namespace KnotLog.Visual
                 if (!_released)
                 {
                     // Payload leaves at the throw's peak (t≈0.5), or at once when animation is off.
-                    if (_ctx.ThrowT >= 0.5f || !AnimationEnabled)
+                    if (_ctx.ThrowT >= PoseLibrary.ThrowRelease || !AnimationEnabled)
                     {
                         FireRelease();
                     }

@@ -28,7 +28,7 @@ namespace KnotLog.Visual
         /// </summary>
         private const int AirCount = 16;
         private const int WaterCount = 40;
-        private const int Count = 56;
+        private const int Count = AirCount + WaterCount;
         private const int ReelCount = 6;
 
         /// <summary>
@@ -241,10 +241,9 @@ namespace KnotLog.Visual
             SetScroll(_reel);
             // Enabled state follows _visible, so the segment stays hidden while SetVisible(false)
             // is in force, even when visible is passed as true.
-            bool off = _visible;
-            if (_reel.enabled != off)
+            if (_reel.enabled != _visible)
             {
-                _reel.enabled = off;
+                _reel.enabled = _visible;
             }
         }
 
@@ -549,10 +548,9 @@ namespace KnotLog.Visual
 
             SetScroll(_main);
             _hasLine = true;
-            bool off = _visible;
-            if (_main.enabled != off)
+            if (_main.enabled != _visible)
             {
-                _main.enabled = off;
+                _main.enabled = _visible;
             }
         }
 

@@ -61,21 +61,21 @@ internal sealed class ArmRig
             // Example: Yaw 16 and Pitch 7 on a rig with both spine bones bend each bone by 8°
             // about world up and 3.5° about the body's right axis.
             float share = Chest != null && UpperChest != null ? 0.5f : 1f;
-            Quaternion body_bend = Quaternion.AngleAxis(s.Yaw * share, Vector3.up)
+            Quaternion bodyBend = Quaternion.AngleAxis(s.Yaw * share, Vector3.up)
                                  * Quaternion.AngleAxis(s.Pitch * share, body * Vector3.right);
-            if (Chest != null) Chest.Apply(body_bend, global);
-            if (UpperChest != null) UpperChest.Apply(body_bend, global);
+            if (Chest != null) Chest.Apply(bodyBend, global);
+            if (UpperChest != null) UpperChest.Apply(bodyBend, global);
         }
 
         // Arm directions are stored in body space, so each is rotated by body here. An arm's
         // effective weight is its own weight times global, e.g. 0.85 × 0.5 = 0.425, and below
         // 0.001 the chain is skipped.
-        var body_right = body * Vector3.right;
+        var bodyRight = body * Vector3.right;
         var lw = s.Left.Weight * global;
         if (Left != null && lw > 0.001f)
-            Left.Apply(body * s.Left.Upper, body * s.Left.Fore, body_right, lw);
+            Left.Apply(body * s.Left.Upper, body * s.Left.Fore, bodyRight, lw);
         var rw = s.Right.Weight * global;
         if (Right != null && rw > 0.001f)
-            Right.Apply(body * s.Right.Upper, body * s.Right.Fore, body_right, rw);
+            Right.Apply(body * s.Right.Upper, body * s.Right.Fore, bodyRight, rw);
     }
 }

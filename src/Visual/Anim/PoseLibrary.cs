@@ -213,22 +213,22 @@ internal static class PoseLibrary
         float t = c.Time;
         // Each offset is a sine of at most 2.5°, with periods from about 2.9 (0.34) to 4.3 (0.23)
         // units of Time.
-        var left_offset = Quaternion.Euler(
+        var leftOffset = Quaternion.Euler(
             2f * Mathf.Sin(0.31f * TwoPi * t + 1.3f),
             2.5f * Mathf.Sin(0.23f * TwoPi * t), 0f);
-        var right_upper_off = Quaternion.Euler(
+        var rightUpperOffset = Quaternion.Euler(
             1.5f * Mathf.Sin(0.27f * TwoPi * t + 2.4f), 0f, 0f);
-        var right_fore_off = Quaternion.Euler(
+        var rightForeOffset = Quaternion.Euler(
             1.5f * Mathf.Sin(0.34f * TwoPi * t + 0.4f),
             1.5f * Mathf.Sin(0.27f * TwoPi * t + 2.1f), 0f);
 
         // ± 1° sway on the spine pitch.
         return new PoseSample
         {
-            Left = new ArmTarget(left_offset * LeftAloftUpper,
-                                 left_offset * LeftAloftFore, 0.85f),
-            Right = new ArmTarget(right_upper_off * RightHoldUpper,
-                                  right_fore_off * RightHoldFore, 0.75f),
+            Left = new ArmTarget(leftOffset * LeftAloftUpper,
+                                 leftOffset * LeftAloftFore, 0.85f),
+            Right = new ArmTarget(rightUpperOffset * RightHoldUpper,
+                                  rightForeOffset * RightHoldFore, 0.75f),
             Yaw = 0,
             Pitch = -1.5f + 1f * Mathf.Sin((Mathf.PI / 2f) * c.Time),
         };
@@ -242,22 +242,22 @@ internal static class PoseLibrary
         var spine = Curve.Eval(ThrowSpine, t);
 
         // the left hand either stays aloft or follows its track
-        var left_upper = c.ThrowLeftAloft
+        var leftArm = c.ThrowLeftAloft
             ? new ArmTarget(LeftAloftUpper, LeftAloftFore, 0.85f)
             : new ArmTarget(Curve.Norm(Curve.Eval(ThrowLeftUpper, t)),
                             Curve.Norm(Curve.Eval(ThrowLeftFore, t)), 0.85f);
 
         // right weight eases from 0.9 to 0.75 over 0.6→1
-        var right_upper = Curve.Norm(Curve.Eval(ThrowRightUpper, t));
-        var right_fore = Curve.Norm(Curve.Eval(ThrowRightFore, t));
+        var rightUpper = Curve.Norm(Curve.Eval(ThrowRightUpper, t));
+        var rightFore = Curve.Norm(Curve.Eval(ThrowRightFore, t));
         // Example: up to t = 0.6 the weight is 0.9; at t = 0.8 smoothstep of 0.5 gives 0.825; at t
         // = 1 it reaches 0.75, the hold's right weight.
         float w = Mathf.Lerp(0.9f, 0.75f, Curve.Smooth(Mathf.InverseLerp(0.6f, 1f, t)));
 
         return new PoseSample
         {
-            Left = left_upper,
-            Right = new ArmTarget(right_upper, right_fore, w),
+            Left = leftArm,
+            Right = new ArmTarget(rightUpper, rightFore, w),
             Yaw = spine.x,
             Pitch = spine.y,
         };
@@ -275,14 +275,14 @@ internal static class PoseLibrary
         // so both are unit vectors and the offset traces a circle around the forearm direction.
         var lateral = Vector3.Cross(up, LeftChestFore);
         float phase = TwoPi * t;
-        var left_fore = Curve.Norm(LeftChestFore + 0.17f * (Mathf.Cos(phase) * up + Mathf.Sin(phase) * lateral));
+        var leftFore = Curve.Norm(LeftChestFore + 0.17f * (Mathf.Cos(phase) * up + Mathf.Sin(phase) * lateral));
         // The upper arm traces a smaller circle (0.06 against 0.17) and lags 0.6 rad behind the
         // forearm.
-        var left_upper = Curve.Norm(LeftChestUpper + 0.06f * (Mathf.Cos(phase - 0.6f) * up + Mathf.Sin(phase - 0.6f) * lateral));
+        var leftUpper = Curve.Norm(LeftChestUpper + 0.06f * (Mathf.Cos(phase - 0.6f) * up + Mathf.Sin(phase - 0.6f) * lateral));
 
         return new PoseSample
         {
-            Left = new ArmTarget(left_upper, left_fore, 0.8f),
+            Left = new ArmTarget(leftUpper, leftFore, 0.8f),
             Right = new ArmTarget(Curve.Norm(Curve.EvalLoop(HaulRightUpper, t)),
                                   Curve.Norm(Curve.EvalLoop(HaulRightFore, t)), 0.8f),
             Yaw = spine.x,
