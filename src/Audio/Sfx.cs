@@ -59,24 +59,24 @@ namespace KnotLog.Audio
         // Tuned once, then frozen: changing a number here changes the sound of the game.
         private static readonly Def[] Defs =
         {
-            new Def(0.80f, 0.06f, 2, 3f, 25f),    // JogSharp
-            new Def(0.90f, 0.06f, 3, 4f, 35f),    // JogDull
-            new Def(0.85f, 0.05f, 3, 2.5f, 22f, 110),  // JogBlunt
-            new Def(0.75f, 0.05f, 3, 2.5f, 18f, 115),  // JogRope
-            new Def(0.85f, 0.04f, 2, 2.5f, 22f, 110),  // SawSharp
-            new Def(0.85f, 0.02f, 2, 2.5f, 22f, 110),  // SawDull
-            new Def(0.90f, 0.02f, 2, 3f, 25f, 110),    // SawCrit
-            new Def(0.50f, 0.04f, 4, 2f, 16f, 140),// ColumnHit
-            new Def(0.80f, 0.04f, 2, 2.5f, 20f),  // CutRopeHit
-            new Def(0.55f, 0.004f, 2, 6f, 60f, 100),   // KnotDone
-            new Def(0.45f, 0.03f, 2, 1.5f, 12f, 150),  // KnotFail
-            new Def(0.85f, 0.04f, 2, 4f, 35f),    // Splat
-            new Def(0.90f, 0.04f, 2, 3f, 30f),    // Feller
-            new Def(0.80f, 0.05f, 2, 2f, 20f),    // Wet
-            new Def(0.60f, 0.04f, 3, 1f, 10f, 100),    // Hitch
-            new Def(0.70f, 0f, 4, 3f, 25f, 120),       // Buzz
-            new Def(0.60f, 0f, 4, 4f, 30f, 120),       // Burr
-            new Def(0.55f, 0f, 4, 3f, 20f, 120),       // DragBrush
+            new Def(0.80f, 0.06f, 2, 3f, 25f),    // Throw
+            new Def(0.90f, 0.06f, 3, 4f, 35f),    // Splash
+            new Def(0.85f, 0.05f, 3, 2.5f, 22f, 110),  // KnotTick
+            new Def(0.75f, 0.05f, 3, 2.5f, 18f, 115),  // HalfMarkTick
+            new Def(0.85f, 0.04f, 2, 2.5f, 22f, 110),  // StrayMark
+            new Def(0.85f, 0.02f, 2, 2.5f, 22f, 110),  // GlassTurn
+            new Def(0.90f, 0.02f, 2, 3f, 25f, 110),    // GlassEmpty
+            new Def(0.50f, 0.04f, 4, 2f, 16f, 140),// RatchetClick
+            new Def(0.80f, 0.04f, 2, 2.5f, 20f),  // PinPop
+            new Def(0.55f, 0.004f, 2, 6f, 60f, 100),   // Bell
+            new Def(0.45f, 0.03f, 2, 1.5f, 12f, 150),  // RegisterTick
+            new Def(0.85f, 0.04f, 2, 4f, 35f),    // Deploy
+            new Def(0.90f, 0.04f, 2, 3f, 30f),    // LineRunOut
+            new Def(0.80f, 0.05f, 2, 2f, 20f),    // Pickup
+            new Def(0.60f, 0.04f, 3, 1f, 10f, 100),    // ManualCount
+            new Def(0.70f, 0f, 4, 3f, 25f, 120),       // HaulLoop
+            new Def(0.60f, 0f, 4, 4f, 30f, 120),       // SkimLoop
+            new Def(0.55f, 0f, 4, 3f, 20f, 120),       // RotorLoop
         };
 
         /// <summary>
@@ -315,8 +315,7 @@ namespace KnotLog.Audio
             // Offset 0 writes the samples from the start of the clip.
             object r = _setData.Invoke(clip, new object[] { data, 0 });
             // A non-bool result, such as null from a void overload, is taken as success.
-            bool ok = r is bool b ? b : true;
-            return ok;
+            return r is bool b ? b : true;
         }
 
         internal static float UserVolume
@@ -519,7 +518,7 @@ namespace KnotLog.Audio
 
                 // Read before FallbackGain on purpose: a group found here makes FallbackGain
                 // return 1.
-                var group = Group;
+                _ = Group;
                 // With volume 1, gain 0.8, user volume 1 and fallback 0.7, baseVol is 0.56, and a
                 // range fade of 0.5 halves it to 0.28.
                 float baseVol = volume * d.Gain * UserVolume;
@@ -725,8 +724,7 @@ namespace KnotLog.Audio
                     if (group != null) _src.outputAudioMixerGroup = group;
                 }
                 float rangeFade = _tf != null ? Sfx.RangeFade(_tf.position, _maxDist) : 1f;
-                float gain = 1f;
-                gain *= Sfx.FallbackGain();
+                float gain = Sfx.FallbackGain();
                 // Same chain as one-shots: local gain, distance fade, user volume and fallback
                 // gain, clamped to 0..1.
                 _src.volume = Mathf.Clamp01(_vol * _gain * rangeFade * Sfx.UserVolume * gain);

@@ -509,8 +509,8 @@ namespace KnotLog.Audio
                 // value. Resetting the phasors for the second strike overwrites the first strike's
                 // state, but the first strike has already been written out to the end of the
                 // buffer.
-                double ph = _rng.Value() * 2.0 * Math.PI; double A0 = r[p / 2][1] * 0.5;
-                re[p] = A0 * Math.Cos(ph); im[p] = A0 * Math.Sin(ph);
+                double ph = _rng.Value() * 2.0 * Math.PI; double amplitude = r[p / 2][1] * 0.5;
+                re[p] = amplitude * Math.Cos(ph); im[p] = amplitude * Math.Sin(ph);
             }
             int onset = N(onsets[k]);
             for (int i = onset; i < n; i++)
@@ -626,8 +626,8 @@ namespace KnotLog.Audio
             int n = N(dur);
             var o = new float[n];
             // A soft low knock under a stream of five small high taps that spread out and fade.
-            var hmm = Knock(0.32f, 1f, Dsp.Detune(new[] { new Mode(220f, 40f, 1f), new Mode(500f, 24f, 0.8f), new Mode(880f, 14f, 0.55f), new Mode(1450f, 8f, 0.4f) }, 1f, 0.04f, ref _rng), 0.3f, 6000f);
-            Dsp.Mix(o, hmm, 0, 1f);
+            var body = Knock(0.32f, 1f, Dsp.Detune(new[] { new Mode(220f, 40f, 1f), new Mode(500f, 24f, 0.8f), new Mode(880f, 14f, 0.55f), new Mode(1450f, 8f, 0.4f) }, 1f, 0.04f, ref _rng), 0.3f, 6000f);
+            Dsp.Mix(o, body, 0, 1f);
             // until is the next tap's start in seconds; gap is the tap's mix gain, not a time.
             float until = 0.03f, gap = 0.42f;
             for (int k = 0; k < 5; k++)
@@ -720,18 +720,18 @@ namespace KnotLog.Audio
         private float[] SkimLoop()
         {
             int n = N(1.5f), fade = N(LoopCrossfade), total = n + fade;
-            var hi = new Biquad(); hi.Lowpass(900f, 0.7f, _sr);     // laminar sigh
+            var sigh = new Biquad(); sigh.Lowpass(900f, 0.7f, _sr);     // laminar sigh
             var thin = new Biquad(); var sallow = new Biquad();
             thin.Highpass(2500f, 0.7f, _sr); sallow.Lowpass(7000f, 0.7f, _sr);
             // Two independent breaths, at about 4 Hz and 9 Hz.
             var air = SlowNoise(total, 4f); var inhale = SlowNoise(total, 9f);
             // Warms all three filters so their start-up transient stays out of raw.
-            for (int k = 0; k < 2048; k++) { hi.Process(_rng.Signed()); sallow.Process(thin.Process(_rng.Signed())); }
+            for (int k = 0; k < 2048; k++) { sigh.Process(_rng.Signed()); sallow.Process(thin.Process(_rng.Signed())); }
             var raw = new float[total];
             for (int i = 0; i < total; i++)
             {
                 // The sigh's gain follows air between 0.4 and 1.
-                float a = hi.Process(_rng.Signed()) * (0.4f + 0.6f * air[i]);
+                float a = sigh.Process(_rng.Signed()) * (0.4f + 0.6f * air[i]);
                 float s = sallow.Process(thin.Process(_rng.Signed())) * inhale[i];
                 raw[i] = 1.2f * a + 0.3f * s;
             }

@@ -402,12 +402,12 @@ namespace KnotLog.Visual
                 float v = 0.86f + 0.14f * (float)rng.NextDouble(); // tight: no damp patches
                 if (r < 0.06) v *= 0.72f;        // scarce darker flecks
                 else if (r > 0.97) v = 1.0f;     // bright chips
-                byte b = (byte)(v * 255f);
+                byte green = (byte)(v * 255f);
                 // Min keeps the boosted channel at or below 1 before it is converted to a byte,
                 // e.g. v=1.0 gives 255 rather than overflowing.
-                byte rr = (byte)(Mathf.Min(1f, v * 1.02f) * 255f);
-                byte gg = (byte)(v * 0.97f * 255f);
-                px[i] = new Color32(rr, b, gg, 255);
+                byte red = (byte)(Mathf.Min(1f, v * 1.02f) * 255f);
+                byte blue = (byte)(v * 0.97f * 255f);
+                px[i] = new Color32(red, green, blue, 255);
             }
             t.SetPixels32(px);
             // Generates the mip levels and keeps the pixel data readable from the CPU.
