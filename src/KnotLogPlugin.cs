@@ -54,7 +54,7 @@ namespace KnotLog
 
         private Harmony _harmony;
 
-        // KeyboardBind targets:
+        // Key bindings:
         private ButtonConfig _heaveButton;
         /// <summary>
         /// The button names are read back each frame in ZInput.GetButtonDown, so they must match

@@ -167,10 +167,10 @@ namespace KnotLog.Gameplay
                         Line(ref lines, toggle, Lang.T("knotlog_hint_heave"));
                         // The short or normal glass time is rounded for display; for example 14.4
                         // seconds shows as "14".
-                        float dropSeconds = (chip != null && chip.IsShortGlass)
+                        float glassSeconds = (chip != null && chip.IsShortGlass)
                             ? Cfg.ShortGlassSeconds.Value : Cfg.GlassSeconds.Value;
                         Line(ref lines, Key(Cfg.GlassKey),
-                            Lang.T("knotlog_hint_glass", dropSeconds.ToString("0")));
+                            Lang.T("knotlog_hint_glass", glassSeconds.ToString("0")));
                     }
                     else
                     {
