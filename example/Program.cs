@@ -42,7 +42,7 @@ public static class Program
         }
 
         Player player = SetSail(speed, out Rigidbody body);
-        var items = new[] { "KnotLog_ChipLog", "KnotLog_PatentLog" }
+        var items = new[] { KnotLog.Items.ChipLogPrefab, KnotLog.Items.PatentLogPrefab }
             .Select(name => player.GetInventory().AddItem(name, 1, 1, 0, 0L, "")).Where(i => i != null).ToList();
         foreach (var item in items) Console.WriteLine("[inventory] " + Localization.instance.Localize(item.m_shared.m_name));
         Player mate = args.Contains("--second") ? Board("Mate", 2L, new Vector3(1f, 0.5f, -4.2f)) : null;

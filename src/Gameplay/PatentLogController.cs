@@ -75,6 +75,9 @@ namespace KnotLog.Gameplay
 
         internal float ShownKnots => _knotsShown;
 
+        /// <summary>Nautical miles the register shows for this trip.</summary>
+        private double TripNm => LogMath.RegisterMeters(_revolutions, Cfg.RotorPitch.Value, Cfg.RotorSlip.Value) / LogMath.MetersPerNauticalMile;
+
         /// <summary>
         /// Idle has no props, Streaming pays the line out, Out counts revolutions, and Hauling
         /// reels in. Only Out adds to the distance.
@@ -472,7 +475,7 @@ namespace KnotLog.Gameplay
         {
             // Trip miles are register meters divided by 1852. The total adds the miles saved
             // before this trip.
-            double tripNm = LogMath.RegisterMeters(_revolutions, Cfg.RotorPitch.Value, Cfg.RotorSlip.Value) / LogMath.MetersPerNauticalMile;
+            double tripNm = TripNm;
             _view.Knots = _knotsShown;
             _view.TripMiles = tripNm;
             _view.TotalMiles = _totalAtStart + tripNm;
@@ -600,16 +603,15 @@ namespace KnotLog.Gameplay
             // The tick counter resets even when nothing is written.
             _revsSinceFlush = 0;
             if (_state == State.Idle || _item == null || _item.m_customData == null) return;
-            double tripNm = LogMath.RegisterMeters(_revolutions, Cfg.RotorPitch.Value, Cfg.RotorSlip.Value) / LogMath.MetersPerNauticalMile;
             // The trip is not folded into _totalAtStart here, so repeated flushes don't count it
             // twice. The number is written with at most three decimals.
-            _item.m_customData[TotalKey] = (_totalAtStart + tripNm).ToString("0.###", CultureInfo.InvariantCulture);
+            _item.m_customData[TotalKey] = (_totalAtStart + TripNm).ToString("0.###", CultureInfo.InvariantCulture);
         }
 
         private void SaveTotal()
         {
             if (_item == null || _item.m_customData == null) return;
-            double tripNm = LogMath.RegisterMeters(_revolutions, Cfg.RotorPitch.Value, Cfg.RotorSlip.Value) / LogMath.MetersPerNauticalMile;
+            double tripNm = TripNm;
             _item.m_customData[TotalKey] = (_totalAtStart + tripNm).ToString("0.###", CultureInfo.InvariantCulture);
             // The trip is folded into the start total and the revolutions are zeroed, so a later
             // save or view does not count the same distance again.

@@ -551,17 +551,13 @@ public static class LogHud
 
     private static bool SameEntries(IReadOnlyList<LogbookEntry> src)
     {
-        // A null list counts as empty. Null entries, entries past the cap and a null stamp are
-        // taken as CopyEntries stores them.
-        int n = src?.Count ?? 0, j = 0;
-        for (int i = 0; i < n && j < MaxLogbook; i++)
+        // Compares the list as CopyEntries would store it.
+        int j = 0;
+        foreach (var a in Stored(src))
         {
-            var a = src![i];
-            if (a == null) continue;
             if (j == Entries.Count) return false;
             var b = Entries[j++];
-            if (a.Knots != b.Knots || a.Kind != b.Kind || a.Source != b.Source ||
-                !string.Equals(a.Stamp ?? "", b.Stamp)) return false;
+            if (a.Knots != b.Knots || a.Kind != b.Kind || a.Source != b.Source || a.Stamp != b.Stamp) return false;
         }
         return j == Entries.Count;
     }
@@ -569,14 +565,23 @@ public static class LogHud
     private static void CopyEntries(IReadOnlyList<LogbookEntry> src)
     {
         Entries.Clear();
-        if (src == null) return;
-        for (int i = 0; i < src.Count && Entries.Count < MaxLogbook; i++)
+        Entries.AddRange(Stored(src));
+    }
+
+    /// <summary>
+    /// The entries as the book keeps them: a null list counts as empty, null entries are skipped and
+    /// at most twelve are kept. Fields are copied into new entries, so later changes to the caller's
+    /// objects do not reach the book. A null stamp is stored as empty.
+    /// </summary>
+    private static IEnumerable<LogbookEntry> Stored(IReadOnlyList<LogbookEntry> src)
+    {
+        int kept = 0;
+        for (int i = 0; src != null && i < src.Count && kept < MaxLogbook; i++)
         {
             var e = src[i];
             if (e == null) continue;
-            // Fields are copied into new entries, so later changes to the caller's objects do not
-            // reach the book. A null stamp is stored as empty.
-            Entries.Add(new LogbookEntry { Stamp = e.Stamp ?? "", Knots = e.Knots, Kind = e.Kind, Source = e.Source });
+            kept++;
+            yield return new LogbookEntry { Stamp = e.Stamp ?? "", Knots = e.Knots, Kind = e.Kind, Source = e.Source };
         }
     }
 
